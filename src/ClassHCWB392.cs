@@ -1,0 +1,152 @@
+using System;
+using System.IO.Ports;
+using System.Windows;
+using System.Threading;
+
+namespace GARLATIX
+{
+    /// <summary>
+    /// Profile for this chip. The link can be raised to any rate in FrequecyList after starting at
+    /// 115200.
+    /// </summary>
+    internal class ClassHCWB392
+    {
+        public static string MCUName = "HCWB392";
+        public static string[] FrequecyList = { "1000000", "500000", "256000", "128000", "115200"};
+        public static string StartAddress = "00000000";
+        /// <summary>
+        /// 8192 x 64 = 524288 bytes = 512K, which matches FlashSize.
+        /// </summary>
+        public static string PageSize = "8192";
+        public static string PageCount = "64";
+        public static string FlashSize = "512K";
+        public static int BootloaderBaudrate = 115200;
+        public static string RamCodeBinFile = "m_flash.hc010";
+        public static uint WritePacketSize = 512;
+        public static string IspConnection = "请确认目标芯片与串口模块的连接：\r\n" +
+                                             "MCU.VCC           <--->    串口模块.VCC\r\n" +
+                                             "MCU.GND           <--->    串口模块.GND\r\n" +
+                                             "MCU.TXD(PA13)     <--->    串口模块.RXD\r\n" +
+                                             "MCU.RXD(PA14)     <--->    串口模块.TXD\r\n" +
+                                             "MCU.RESET         <--->    串口模块.RTS/DTR\r\n" +
+                                             "MCU.MODE          <--->    MCU.GND\r\n";
+
+        public ClassHCWB392()
+        {
+            // Handlers are added per instance, so constructing twice starts duplicate threads.
+            MainForm.MainForm1.OnUpload += OnUpload;
+            MainForm.MainForm1.OnConnect += OnConnect;
+        }
+        
+        public void OnUpload(object source, MCUEventArgs MCUArgs)
+        {
+            if (MCUArgs.TargetMCU.MCUName == MCUName)
+            {
+                // The upload runs on its own thread and returns early, without ConnectFinish, on
+                // the first nonzero result.
+                Thread uploadth = new Thread(UploadThread);
+                uploadth.Start();
+            }
+        }
+
+        public void OnConnect(object source, MCUEventArgs MCUArgs)
+        {
+            if (MCUArgs.TargetMCU.MCUName == MCUName)
+            {
+                Thread connth = new Thread(ConnectThread);
+                connth.Start();
+            }
+        }
+        
+        private void UploadThread()
+        {
+            MainForm.MainForm1.ProgressBarvalue = 0;
+            //链接
+            if (MainForm.MainForm1.ConnectL010CMD() != 0) { return; }
+            // For this family the RAM helper goes to 0x1FFF8000, not 0x20000000.
+            MainForm.MainForm1.ProgressBarvalue = MainForm.MainForm1.ProgressBarvalue + 1;
+            //下载Ram代码
+            if (MainForm.MainForm1.DowanloadRamCodeCMD(0x1FFF8000) != 0) { return; }
+            MainForm.MainForm1.ProgressBarvalue = MainForm.MainForm1.ProgressBarvalue + 1;
+            //写入Ram代码数据
+            if (MainForm.MainForm1.DowanLoadRamCodeDate(MainForm.MainForm1.Crystal) != 0) { return; }
+            MainForm.MainForm1.ProgressBarvalue = MainForm.MainForm1.ProgressBarvalue + 1;
+            //执行Ram代码
+            if (MainForm.MainForm1.ExecuteCMD() != 0) { return; }
+            MainForm.MainForm1.ProgressBarvalue = MainForm.MainForm1.ProgressBarvalue + 1;
+            //设置目标波特率
+            if (MainForm.MainForm1.SetBaudRate((int)MainForm.MainForm1.BaudRate) != 0) { return; }
+
+            MainForm.MainForm1.ProgressBarvalue = 10;
+            //查询加密状态
+            if (MainForm.MainForm1.UploadCheckEncrypt() != 0) { return; }
+            //上传读取
+            if (MainForm.MainForm1.UploadReadProcess() != 0) { return; }
+
+            MainForm.MainForm1.ConnectFinish();
+        }
+
+        private void ConnectThread()
+        {
+            MainForm.MainForm1.Encrypted = false;
+            // Timing starts before the link opens, so the logged time covers the whole sequence.
+            DateTime time1 = DateTime.Now;
+            MainForm.MainForm1.ProgressBarvalue = 0;
+            //链接
+            if (MainForm.MainForm1.ConnectL010CMD() != 0) { return; }
+            MainForm.MainForm1.ProgressBarvalue = MainForm.MainForm1.ProgressBarvalue + 1;
+            //下载Ram代码
+            if (MainForm.MainForm1.DowanloadRamCodeCMD(0x1FFF8000) != 0) { return; }
+            MainForm.MainForm1.ProgressBarvalue = MainForm.MainForm1.ProgressBarvalue + 1;
+            //写入Ram代码数据
+            if (MainForm.MainForm1.DowanLoadRamCodeDate(MainForm.MainForm1.Crystal) != 0) { return; }
+            MainForm.MainForm1.ProgressBarvalue = MainForm.MainForm1.ProgressBarvalue + 1;
+            //执行Ram代码
+            if (MainForm.MainForm1.ExecuteCMD() != 0) { return; }
+            MainForm.MainForm1.ProgressBarvalue = MainForm.MainForm1.ProgressBarvalue + 1;
+            //设置目标波特率
+            if (MainForm.MainForm1.SetBaudRate((int)MainForm.MainForm1.BaudRate) != 0) { return; }
+
+            MainForm.MainForm1.ProgressBarvalue = 10;
+            //擦除命令+擦除命令数据
+            MainForm.MainForm1.ProgressBarvalue = MainForm.MainForm1.ProgressBarvalue + 1;
+            if (MainForm.MainForm1.EraseProcess() != 0) { return; }
+            MainForm.MainForm1.ProgressBarvalue = MainForm.MainForm1.ProgressBarvalue + 1;
+            //空检查
+            if (MainForm.MainForm1.BlankCheckProcess() != 0) { return; }
+            MainForm.MainForm1.ProgressBarvalue = 22;
+            //写校验和无效
+            byte[] DisorderTemp = { 0x63, 0x78, 0x77, 0x40, (byte)(MainForm.MainForm1.DisorderEx & 0xFF), (byte)(MainForm.MainForm1.DisorderEx >> 8), 0xFF, 0xFF };
+            // The address 0x0418 is sent as the 4 bytes from BitConverter, low byte first on
+            // x86/x64. DisorderEx fills bytes 4 and 5, low byte then high, e.g. 0x1234 gives 0x34,
+            // 0x12; bits above 16 are dropped.
+            if (MainForm.MainForm1.WriteDisorderProcess(BitConverter.GetBytes(0x0418), DisorderTemp) != 0) { return; }
+            // The checksum is cleared after the blank check and before the random number and the
+            // write.
+            MainForm.MainForm1.ProgressBarvalue = 23;
+            //清checksum
+            if (MainForm.MainForm1.ClearCheckSumProcess() != 0) { return; }
+            MainForm.MainForm1.ProgressBarvalue = 24;
+            //自动生成随机数
+            if (MainForm.MainForm1.AutoNumWrite() != 0) { return; }
+            MainForm.MainForm1.ProgressBarvalue = 25;
+            //Main区数据写入
+            if (MainForm.MainForm1.WriteProcess("M010") != 0) { return; }
+            MainForm.MainForm1.ProgressBarvalue = 70;
+            // Nothing runs between write and verify, so 70 is followed at once by 75.
+            MainForm.MainForm1.ProgressBarvalue = 75;
+            //Main区数据校验
+            if (MainForm.MainForm1.VerifyProcess("M010") != 0) { return; }
+            MainForm.MainForm1.ProgressBarvalue = 90;
+            //加密
+            if (MainForm.MainForm1.EncryptProcess("M010") != 0) { return; }
+            MainForm.MainForm1.ProgressBarvalue = 100;
+            // The log keeps two digits after the dot, e.g. "7.5012" becomes "7.50".
+            string strVaule = ((DateTime.Now - time1).TotalMilliseconds / 1000).ToString();
+            int dotIndex = strVaule.IndexOf(".");
+            MainForm.MainForm1.LogInfo("连接时间" + strVaule.Substring(0, dotIndex + 3) + "秒。");
+
+            MainForm.MainForm1.ConnectFinish();
+        }
+    }
+}

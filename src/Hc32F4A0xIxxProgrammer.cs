@@ -1,0 +1,318 @@
+/*
+ * Runs the HC32F4A0xIxx/HC32F4A2xIxx sequences by calling protocol steps on the shared
+ * MainForm.MainForm1 in a set order. The constructor attaches to the form's OnUpload and OnConnect
+ * events, and each handler starts a worker thread only for an exact chip name match. Both threads
+ * connect with ConnectL020CMD, load and execute the RAM helper at 0x20000000 and change baud rate.
+ * UploadThread then checks lock state and reads flash back, while ConnectThread erases,
+ * blank-checks, runs AutoNumWrite, writes, verifies and locks. Any nonzero step result ends the
+ * thread without ConnectFinish.
+ */
+using System;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace GARLATIX
+
+{
+    /// <summary>
+    /// Static settings, shared by all instances. PageSize 8192 times PageCount 256 is 2097152
+    /// bytes, the 2M FlashSize; the RAM helper file is the same one the HC32F4A0xGxx programmer
+    /// uses.
+    /// </summary>
+    class Hc32F4A0xIxxProgrammer
+    {
+        //系统名称
+        public static string MCUName = "HC32F4A0xIxx/HC32F4A2xIxx";
+
+
+        //串口波特率
+        public static String[] FrequecyList = 
+           {
+                "1000000",
+                "500000",
+                "256000",
+                "128000",
+                "115200"
+            };
+        //升级程序目标地址//
+        public static String StartAddress = "00000000";
+        //PageSize
+        public static String PageSize = "8192";
+        //PageCount
+        public static String PageCount = "256";
+      
+        //芯片型号
+        public static string FlashSize = "2M";
+
+        // BootLoader波特率
+          public static int  BootloaderBaudrate = 115200;
+
+        //RAM程序
+        public static string RamCodeBinFile = "m_flash.hc020";
+
+
+
+         /// <summary>
+         /// Each 8192-byte page is exactly 16 packets of 512 bytes.
+         /// </summary>
+         public static uint  WritePacketSize = 512;
+
+        /// <summary>
+        /// Wiring text: TXD on PA13 or PB10, RXD on PA14 or PB11, MODE tied to VCC, and no reset
+        /// line.
+        /// </summary>
+        public static string  IspConnection = 
+             "请确认目标芯片与串口模块的连接：\r\n"+
+             "MCU.VCC            <--->    串口模块.VCC\r\n"+
+             "MCU.GND            <--->    串口模块.GND\r\n"+
+             "MCU.TXD(PA13,PB10) <--->    串口模块.RXD\r\n"+
+             "MCU.RXD(PA14,PB11) <--->    串口模块.TXD\r\n"+
+             "MCU.MODE           <--->    MCU.VCC\r\n"
+           ;
+
+
+     
+     
+
+
+        //构造控制对象//
+        //Construction control object//
+        public Hc32F4A0xIxxProgrammer()
+        {
+            //关联升级事件//
+            //Associated upgrade event//
+            MainForm.MainForm1.OnUpload += new EventHandler<MCUEventArgs>(this.OnUpload);
+            //关联连接事件//
+            //Associated connection event//
+            MainForm.MainForm1.OnConnect += new EventHandler<MCUEventArgs>(this.OnConnect);
+        }
+
+        //升级事件处理//
+        //Upgrade event handling//
+        public void OnUpload(object source, MCUEventArgs MCUArgs)
+        {
+            // MCUName holds two part names joined by a slash, and the match is exact and
+            // case-sensitive, so the event must carry that whole string.
+            if (MCUArgs.TargetMCU.MCUName == MCUName)
+            {
+                //升级线程//
+                System.Threading.Thread TheadUpload = new System.Threading.Thread(UploadThread);
+                // The thread runs unjoined so the UI is not blocked; each extra instance would add
+                // another handler and start another thread.
+                TheadUpload.Start();
+            }
+        }
+
+        //连接事件处理//
+        //Connection event handling//
+        public void OnConnect(object source, MCUEventArgs MCUArgs)
+        {
+            if (MCUArgs.TargetMCU.MCUName == MCUName)
+            {
+                //线程连接//
+                System.Threading.Thread TheadConnect = new System.Threading.Thread(ConnectThread);
+                TheadConnect.Start();
+            }
+        }
+
+        //线程升级//
+        //Threadupdating//
+        private  void UploadThread()
+        {
+            //初始化进度条//
+            //Initialize progress bar//
+            MainForm.MainForm1.ProgressBarvalue = 0;
+
+            // 连接//
+            // 连接设备//
+            if (MainForm.MainForm1.ConnectL020CMD() != 0)
+                return;
+
+            // The four handshake steps raise the bar from 1 to 4, and a failure leaves it at the
+            // last value. This chip loads the RAM helper at 0x20000000, not 0x1FFF8000 as the
+            // HC32F460 programmers do.
+            MainForm.MainForm1.ProgressBarvalue++;
+
+            //下载RAM代码//
+            //Download RAM code//
+            if (MainForm.MainForm1.DowanloadRamCodeCMD(0x20000000) != 0)
+                return;
+
+            MainForm.MainForm1.ProgressBarvalue++;
+
+            //发送二进制代码//
+            //Send binary code//
+            if (MainForm.MainForm1.DowanLoadRamCodeDate(MainForm.MainForm1.Crystal) != 0)
+                return;
+
+            MainForm.MainForm1.ProgressBarvalue++;
+
+            //执行下载//
+            //Execute download range//
+            if (MainForm.MainForm1.ExecuteCMD() != 0)
+                return;
+
+            // SetBaudRate takes the form's BaudRate rather than a value from this class.
+            MainForm.MainForm1.ProgressBarvalue++;
+
+            //设置波特率//
+            //Set the baud rate//
+            if (MainForm.MainForm1.SetBaudRate(MainForm.MainForm1.BaudRate) != 0)
+                return;
+
+            //初始化进度条//
+            //Initialize progress bar//
+            MainForm.MainForm1.ProgressBarvalue = 10;
+
+            // 检查加密 //
+            // Inspection Encrypt //
+            if (MainForm.MainForm1.UploadCheckEncrypt() != 0)
+                return;
+
+            //读二进制文//
+            //Read the binary text//
+            if (MainForm.MainForm1.UploadReadProcess() != 0)
+                return;
+
+            // 连接完成//
+            //Connection is complete//
+            MainForm.MainForm1.ConnectFinish();
+        }
+
+
+        //线程连接//
+        //Thread connection//
+        private void ConnectThread()
+        {
+            //加密标志//
+            //Encryption flag//
+            MainForm.MainForm1.Encrypted = false;
+
+            //时间日志//
+            //Time log//
+            System.DateTime TimeBegin = System.DateTime.Now;
+
+            //初始化进度条//
+            //Initialize progress bar//
+            MainForm.MainForm1.ProgressBarvalue = 0;
+
+            // 连接//
+            // 连接设备//
+            if (MainForm.MainForm1.ConnectL020CMD() != 0)
+                return;
+
+            MainForm.MainForm1.ProgressBarvalue++;
+
+            //下载RAM代码//
+            //Download RAM code//
+            if (MainForm.MainForm1.DowanloadRamCodeCMD(0x20000000) != 0)
+                return;
+
+            MainForm.MainForm1.ProgressBarvalue++;
+
+            //发送二进制代码//
+            //Send binary code//
+            if (MainForm.MainForm1.DowanLoadRamCodeDate(MainForm.MainForm1.Crystal) != 0)
+                return;
+
+            MainForm.MainForm1.ProgressBarvalue++;
+
+            //执行下载//
+            //Execute download range//
+            if (MainForm.MainForm1.ExecuteCMD() != 0)
+                return;
+
+            MainForm.MainForm1.ProgressBarvalue++;
+
+            //设置波特率//
+            //Set the baud rate//
+            if (MainForm.MainForm1.SetBaudRate(MainForm.MainForm1.BaudRate) != 0)
+                return;
+
+
+            //初始化进度条//
+            //Initialize progress bar//
+            MainForm.MainForm1.ProgressBarvalue = 10;
+
+            // The bar moves 10 to 11 before erasing and 12 before blank checking, then 22, then
+            // straight to AutoNumWrite with no disorder or checksum step.
+            MainForm.MainForm1.ProgressBarvalue++;
+
+            //擦除程序存储区//
+            //Erase the program memory area//
+            if (MainForm.MainForm1.EraseProcess() != 0)
+                return;
+
+
+            // Blank checking directly follows the erase, so a failure stops the run before
+            // programming.
+            MainForm.MainForm1.ProgressBarvalue++;
+
+            //空校验//
+            //Hollow check//
+            if (MainForm.MainForm1.BlankCheckProcess() != 0)
+                return;
+
+            //初始化进度条//
+            //Initialize progress bar//
+            MainForm.MainForm1.ProgressBarvalue = 22;
+
+           
+            // 自动加1//
+            // Automatically add one//
+            if (MainForm.MainForm1.AutoNumWrite() != 0 )
+                return;
+
+            //初始化进度条//
+            //Initialize progress bar//
+            MainForm.MainForm1.ProgressBarvalue = 25;
+
+            // 烧写程序//
+            // Burn program//
+            if (MainForm.MainForm1.WriteProcess("Normal") != 0)
+                return;
+
+            //初始化进度条//
+            //Initialize progress bar//
+            MainForm.MainForm1.ProgressBarvalue = 70;
+
+            //初始化进度条//
+            //Initialize progress bar//
+            MainForm.MainForm1.ProgressBarvalue = 75;
+
+            //校验//
+            //Check//
+            if (MainForm.MainForm1.VerifyProcess("Normal") != 0)
+                return;
+
+            //初始化进度条//
+            //Initialize progress bar//
+            MainForm.MainForm1.ProgressBarvalue = 90;
+
+            // 加密//
+            // Encrypt//
+            if (MainForm.MainForm1.EncryptProcess("M020") != 0)
+                return;
+
+            //初始化进度条//
+            //Initialize progress bar//
+            MainForm.MainForm1.ProgressBarvalue = 100;
+
+            //计算程序运行的时间//
+            //Calculate the program running time//
+            string TimesOder = ((System.DateTime.Now - TimeBegin).TotalMilliseconds / 1000).ToString();
+
+            //时间日志//
+            //Time log//
+            int PointPlac = TimesOder.IndexOf(".");
+            // Timing starts before the handshake and is truncated two places after the first '.':
+            // 21.0567 gives index 2, Min(5, 7) = 5, logging 21.05. Write and verify pass "Normal",
+            // locking passes "M020".
+            MainForm.MainForm1.LogInfo("连接时间" + TimesOder.Substring(0, Math.Min(PointPlac + 3, TimesOder.Length)) + "秒。");
+
+            //连接完成//
+            //Connection is complete//
+            MainForm.MainForm1.ConnectFinish();
+        }
+    }
+}
