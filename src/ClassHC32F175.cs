@@ -11,7 +11,7 @@
 using System;
 using System.Linq;
 using System.Threading;
-using MainForm;
+using static GARLATIX.MainForm;
 
 namespace GARLATIX {
     internal class ClassHC32F175 {

@@ -1,4 +1,4 @@
-using MainForm;
+using static GARLATIX.MainForm;
 using System;
 using System.Linq;
 using System.Text;

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
-using MainForm;
+using static GARLATIX.MainForm;
 
 namespace GARLATIX
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using MainForm;
+using static GARLATIX.MainForm;
 
 namespace GARLATIX
 {

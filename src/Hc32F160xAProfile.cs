@@ -9,7 +9,7 @@
  */
 using System;
 using System.Threading;
-using MainForm;
+using static GARLATIX.MainForm;
 
 namespace GARLATIX {
     internal class Hc32F160xAProfile {

@@ -8,7 +8,7 @@
  */
 using System;
 using System.Threading;
-using MainForm;
+using static GARLATIX.MainForm;
 
 namespace GARLATIX {
     internal class Hc32F334xAProfile {

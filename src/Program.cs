@@ -17,8 +17,9 @@ namespace GARLATIX
         static void Main(string[] args)
         {
             // Output goes to the console that launched the program. The result is ignored, so a
-            // start without a parent console still opens the window.
-            AttachConsole(ATTACH_PARENT_PROCESS);
+            // start without a parent console still opens the window; under Mono the call throws (no
+            // kernel32 entry point) and output already goes to the launching console.
+            try { AttachConsole(ATTACH_PARENT_PROCESS); } catch (TypeLoadException) { }
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);

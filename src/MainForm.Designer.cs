@@ -1,0 +1,258 @@
+namespace GARLATIX
+{
+    partial class MainForm
+    {
+        /// <summary>
+        /// 必需的设计器变量。
+        /// </summary>
+        private System.ComponentModel.IContainer components = null;
+
+        /// <summary>
+        /// 清理所有正在使用的资源。
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.components = new System.ComponentModel.Container();
+            this.SerialPort_Communiction = new System.IO.Ports.SerialPort(this.components);
+            this.label_MCU = new System.Windows.Forms.Label();
+            this.comboBox_MCU = new System.Windows.Forms.ComboBox();
+            this.label_Port = new System.Windows.Forms.Label();
+            this.comboBox_Port = new System.Windows.Forms.ComboBox();
+            this.label_BaudRate = new System.Windows.Forms.Label();
+            this.comboBox_BaudRate = new System.Windows.Forms.ComboBox();
+            this.label_Crystal = new System.Windows.Forms.Label();
+            this.textBox_Crystal = new System.Windows.Forms.TextBox();
+            this.label_Disorder = new System.Windows.Forms.Label();
+            this.textBox_Disorder = new System.Windows.Forms.TextBox();
+            this.label_File = new System.Windows.Forms.Label();
+            this.textBox_File = new System.Windows.Forms.TextBox();
+            this.button_Open = new System.Windows.Forms.Button();
+            this.CheckBox_Erase = new System.Windows.Forms.CheckBox();
+            this.CheckBox_BlankCheck = new System.Windows.Forms.CheckBox();
+            this.CheckBox_Program = new System.Windows.Forms.CheckBox();
+            this.CheckBox_Verify = new System.Windows.Forms.CheckBox();
+            this.CheckBox_Encrypt = new System.Windows.Forms.CheckBox();
+            this.checkBox_LS = new System.Windows.Forms.CheckBox();
+            this.CheckBox_AutoNum = new System.Windows.Forms.CheckBox();
+            this.textBox_AutoNumAddr = new System.Windows.Forms.TextBox();
+            this.textBox_AutoNum = new System.Windows.Forms.TextBox();
+            this.button_Program = new System.Windows.Forms.Button();
+            this.button_Upload = new System.Windows.Forms.Button();
+            this.button_CheckSum = new System.Windows.Forms.Button();
+            this.button_PCROP = new System.Windows.Forms.Button();
+            this.button_OTP = new System.Windows.Forms.Button();
+            this.textBox_Info = new System.Windows.Forms.TextBox();
+            this.richTextBox_Log = new System.Windows.Forms.RichTextBox();
+            this.progressBar = new System.Windows.Forms.ProgressBar();
+            this.SuspendLayout();
+            this.label_MCU.Location = new System.Drawing.Point(12, 15);
+            this.label_MCU.Name = "label_MCU";
+            this.label_MCU.Size = new System.Drawing.Size(60, 20);
+            this.label_MCU.Text = "芯片";
+            this.comboBox_MCU.Location = new System.Drawing.Point(80, 12);
+            this.comboBox_MCU.Name = "comboBox_MCU";
+            this.comboBox_MCU.Size = new System.Drawing.Size(200, 20);
+            this.comboBox_MCU.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+            this.comboBox_MCU.SelectedIndexChanged += new System.EventHandler(this.comboBox_MCU_SelectedIndexChanged);
+            this.label_Port.Location = new System.Drawing.Point(12, 45);
+            this.label_Port.Name = "label_Port";
+            this.label_Port.Size = new System.Drawing.Size(60, 20);
+            this.label_Port.Text = "串口";
+            this.comboBox_Port.Location = new System.Drawing.Point(80, 42);
+            this.comboBox_Port.Name = "comboBox_Port";
+            this.comboBox_Port.Size = new System.Drawing.Size(200, 20);
+            this.label_BaudRate.Location = new System.Drawing.Point(12, 75);
+            this.label_BaudRate.Name = "label_BaudRate";
+            this.label_BaudRate.Size = new System.Drawing.Size(60, 20);
+            this.label_BaudRate.Text = "波特率";
+            this.comboBox_BaudRate.Location = new System.Drawing.Point(80, 72);
+            this.comboBox_BaudRate.Name = "comboBox_BaudRate";
+            this.comboBox_BaudRate.Size = new System.Drawing.Size(200, 20);
+            this.comboBox_BaudRate.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+            this.label_Crystal.Location = new System.Drawing.Point(12, 105);
+            this.label_Crystal.Name = "label_Crystal";
+            this.label_Crystal.Size = new System.Drawing.Size(60, 20);
+            this.label_Crystal.Text = "晶振(Hz)";
+            this.textBox_Crystal.Location = new System.Drawing.Point(80, 102);
+            this.textBox_Crystal.Name = "textBox_Crystal";
+            this.textBox_Crystal.Size = new System.Drawing.Size(200, 20);
+            this.textBox_Crystal.Text = "8000000";
+            this.label_Disorder.Location = new System.Drawing.Point(12, 135);
+            this.label_Disorder.Name = "label_Disorder";
+            this.label_Disorder.Size = new System.Drawing.Size(60, 20);
+            this.label_Disorder.Text = "乱序(Hex)";
+            this.textBox_Disorder.Location = new System.Drawing.Point(80, 132);
+            this.textBox_Disorder.Name = "textBox_Disorder";
+            this.textBox_Disorder.Size = new System.Drawing.Size(200, 20);
+            this.textBox_Disorder.Text = "0000";
+            this.label_File.Location = new System.Drawing.Point(12, 165);
+            this.label_File.Name = "label_File";
+            this.label_File.Size = new System.Drawing.Size(60, 20);
+            this.label_File.Text = "目标文件";
+            this.textBox_File.Location = new System.Drawing.Point(80, 162);
+            this.textBox_File.Name = "textBox_File";
+            this.textBox_File.Size = new System.Drawing.Size(170, 20);
+            this.textBox_File.ReadOnly = true;
+            this.button_Open.Location = new System.Drawing.Point(254, 160);
+            this.button_Open.Name = "button_Open";
+            this.button_Open.Size = new System.Drawing.Size(26, 24);
+            this.button_Open.Click += new System.EventHandler(this.button_Open_Click);
+            this.CheckBox_Erase.Location = new System.Drawing.Point(12, 195);
+            this.CheckBox_Erase.Name = "CheckBox_Erase";
+            this.CheckBox_Erase.Size = new System.Drawing.Size(90, 20);
+            this.CheckBox_Erase.Text = "擦除";
+            this.CheckBox_Erase.Checked = true;
+            this.CheckBox_BlankCheck.Location = new System.Drawing.Point(102, 195);
+            this.CheckBox_BlankCheck.Name = "CheckBox_BlankCheck";
+            this.CheckBox_BlankCheck.Size = new System.Drawing.Size(90, 20);
+            this.CheckBox_BlankCheck.Text = "空检查";
+            this.CheckBox_BlankCheck.Checked = true;
+            this.CheckBox_Program.Location = new System.Drawing.Point(192, 195);
+            this.CheckBox_Program.Name = "CheckBox_Program";
+            this.CheckBox_Program.Size = new System.Drawing.Size(90, 20);
+            this.CheckBox_Program.Text = "编程";
+            this.CheckBox_Program.Checked = true;
+            this.CheckBox_Verify.Location = new System.Drawing.Point(12, 220);
+            this.CheckBox_Verify.Name = "CheckBox_Verify";
+            this.CheckBox_Verify.Size = new System.Drawing.Size(90, 20);
+            this.CheckBox_Verify.Text = "校验";
+            this.CheckBox_Verify.Checked = true;
+            this.CheckBox_Encrypt.Location = new System.Drawing.Point(102, 220);
+            this.CheckBox_Encrypt.Name = "CheckBox_Encrypt";
+            this.CheckBox_Encrypt.Size = new System.Drawing.Size(90, 20);
+            this.CheckBox_Encrypt.Text = "加密";
+            this.checkBox_LS.Location = new System.Drawing.Point(192, 220);
+            this.checkBox_LS.Name = "checkBox_LS";
+            this.checkBox_LS.Size = new System.Drawing.Size(90, 20);
+            this.checkBox_LS.Text = "LS指令集";
+            this.CheckBox_AutoNum.Location = new System.Drawing.Point(12, 245);
+            this.CheckBox_AutoNum.Name = "CheckBox_AutoNum";
+            this.CheckBox_AutoNum.Size = new System.Drawing.Size(90, 20);
+            this.CheckBox_AutoNum.Text = "自动编号";
+            this.textBox_AutoNumAddr.Location = new System.Drawing.Point(102, 245);
+            this.textBox_AutoNumAddr.Name = "textBox_AutoNumAddr";
+            this.textBox_AutoNumAddr.Size = new System.Drawing.Size(85, 20);
+            this.textBox_AutoNumAddr.Text = "0000FFFC";
+            this.textBox_AutoNum.Location = new System.Drawing.Point(192, 245);
+            this.textBox_AutoNum.Name = "textBox_AutoNum";
+            this.textBox_AutoNum.Size = new System.Drawing.Size(88, 20);
+            this.textBox_AutoNum.Text = "00000001";
+            this.button_Program.Location = new System.Drawing.Point(12, 280);
+            this.button_Program.Name = "button_Program";
+            this.button_Program.Size = new System.Drawing.Size(85, 28);
+            this.button_Program.Text = "编程";
+            this.button_Program.Click += new System.EventHandler(this.button_Program_Click);
+            this.button_Upload.Location = new System.Drawing.Point(104, 280);
+            this.button_Upload.Name = "button_Upload";
+            this.button_Upload.Size = new System.Drawing.Size(85, 28);
+            this.button_Upload.Text = "读取";
+            this.button_Upload.Click += new System.EventHandler(this.button_Upload_Click);
+            this.button_CheckSum.Location = new System.Drawing.Point(196, 280);
+            this.button_CheckSum.Name = "button_CheckSum";
+            this.button_CheckSum.Size = new System.Drawing.Size(85, 28);
+            this.button_CheckSum.Text = "CheckSum";
+            this.button_CheckSum.Click += new System.EventHandler(this.button_CheckSum_Click);
+            this.button_PCROP.Location = new System.Drawing.Point(12, 314);
+            this.button_PCROP.Name = "button_PCROP";
+            this.button_PCROP.Size = new System.Drawing.Size(85, 28);
+            this.button_PCROP.Text = "PCROP";
+            this.button_PCROP.Click += new System.EventHandler(this.button_PCROP_Click);
+            this.button_OTP.Location = new System.Drawing.Point(104, 314);
+            this.button_OTP.Name = "button_OTP";
+            this.button_OTP.Size = new System.Drawing.Size(85, 28);
+            this.button_OTP.Text = "OTP";
+            this.button_OTP.Click += new System.EventHandler(this.button_OTP_Click);
+            this.textBox_Info.Location = new System.Drawing.Point(296, 12);
+            this.textBox_Info.Name = "textBox_Info";
+            this.textBox_Info.Size = new System.Drawing.Size(470, 200);
+            this.textBox_Info.Multiline = true;
+            this.textBox_Info.ReadOnly = true;
+            this.textBox_Info.ScrollBars = System.Windows.Forms.ScrollBars.Vertical;
+            this.richTextBox_Log.Location = new System.Drawing.Point(296, 220);
+            this.richTextBox_Log.Name = "richTextBox_Log";
+            this.richTextBox_Log.Size = new System.Drawing.Size(470, 300);
+            this.richTextBox_Log.ReadOnly = true;
+            this.progressBar.Location = new System.Drawing.Point(12, 530);
+            this.progressBar.Name = "progressBar";
+            this.progressBar.Size = new System.Drawing.Size(754, 20);
+            this.ClientSize = new System.Drawing.Size(778, 562);
+            this.Controls.Add(this.label_MCU);
+            this.Controls.Add(this.comboBox_MCU);
+            this.Controls.Add(this.label_Port);
+            this.Controls.Add(this.comboBox_Port);
+            this.Controls.Add(this.label_BaudRate);
+            this.Controls.Add(this.comboBox_BaudRate);
+            this.Controls.Add(this.label_Crystal);
+            this.Controls.Add(this.textBox_Crystal);
+            this.Controls.Add(this.label_Disorder);
+            this.Controls.Add(this.textBox_Disorder);
+            this.Controls.Add(this.label_File);
+            this.Controls.Add(this.textBox_File);
+            this.Controls.Add(this.button_Open);
+            this.Controls.Add(this.CheckBox_Erase);
+            this.Controls.Add(this.CheckBox_BlankCheck);
+            this.Controls.Add(this.CheckBox_Program);
+            this.Controls.Add(this.CheckBox_Verify);
+            this.Controls.Add(this.CheckBox_Encrypt);
+            this.Controls.Add(this.checkBox_LS);
+            this.Controls.Add(this.CheckBox_AutoNum);
+            this.Controls.Add(this.textBox_AutoNumAddr);
+            this.Controls.Add(this.textBox_AutoNum);
+            this.Controls.Add(this.button_Program);
+            this.Controls.Add(this.button_Upload);
+            this.Controls.Add(this.button_CheckSum);
+            this.Controls.Add(this.button_PCROP);
+            this.Controls.Add(this.button_OTP);
+            this.Controls.Add(this.textBox_Info);
+            this.Controls.Add(this.richTextBox_Log);
+            this.Controls.Add(this.progressBar);
+            this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
+            this.MaximizeBox = false;
+            this.Name = "MainForm";
+            this.Text = "HC32 串口烧录";
+            this.ResumeLayout(false);
+            this.PerformLayout();
+        }
+
+        public System.IO.Ports.SerialPort SerialPort_Communiction;
+        public System.Windows.Forms.Label label_MCU;
+        public System.Windows.Forms.ComboBox comboBox_MCU;
+        public System.Windows.Forms.Label label_Port;
+        public System.Windows.Forms.ComboBox comboBox_Port;
+        public System.Windows.Forms.Label label_BaudRate;
+        public System.Windows.Forms.ComboBox comboBox_BaudRate;
+        public System.Windows.Forms.Label label_Crystal;
+        public System.Windows.Forms.TextBox textBox_Crystal;
+        public System.Windows.Forms.Label label_Disorder;
+        public System.Windows.Forms.TextBox textBox_Disorder;
+        public System.Windows.Forms.Label label_File;
+        public System.Windows.Forms.TextBox textBox_File;
+        public System.Windows.Forms.Button button_Open;
+        public System.Windows.Forms.CheckBox CheckBox_Erase;
+        public System.Windows.Forms.CheckBox CheckBox_BlankCheck;
+        public System.Windows.Forms.CheckBox CheckBox_Program;
+        public System.Windows.Forms.CheckBox CheckBox_Verify;
+        public System.Windows.Forms.CheckBox CheckBox_Encrypt;
+        public System.Windows.Forms.CheckBox checkBox_LS;
+        public System.Windows.Forms.CheckBox CheckBox_AutoNum;
+        public System.Windows.Forms.TextBox textBox_AutoNumAddr;
+        public System.Windows.Forms.TextBox textBox_AutoNum;
+        public System.Windows.Forms.Button button_Program;
+        public System.Windows.Forms.Button button_Upload;
+        public System.Windows.Forms.Button button_CheckSum;
+        public System.Windows.Forms.Button button_PCROP;
+        public System.Windows.Forms.Button button_OTP;
+        public System.Windows.Forms.TextBox textBox_Info;
+        public System.Windows.Forms.RichTextBox richTextBox_Log;
+        public System.Windows.Forms.ProgressBar progressBar;
+    }
+}

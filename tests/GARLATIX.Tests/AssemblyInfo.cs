@@ -1,0 +1,2 @@
+// Tests that create forms must not run side by side.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
