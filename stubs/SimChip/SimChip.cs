@@ -34,13 +34,16 @@ namespace SimChip
         public uint Rate;
         public uint Running;
         public readonly List<string> Log = new List<string>();
+        public bool Echo;
 
         Stream port;
+        Stream output;
         Thread thread;
 
         public static void Main(string[] args)
         {
             SimChip chip = new SimChip();
+            chip.Echo = true;
             foreach (string option in args)
             {
                 // NAME=value presets an option word, e.g. LOCK=1 or PCROP_EN=1
@@ -81,7 +84,9 @@ namespace SimChip
 
         void Serve(string device)
         {
-            port = new FileStream(device, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            // one stream for each direction, so that nothing read is ever written back
+            port = new FileStream(device, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+            output = new FileStream(device, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
             try
             {
                 while (true)
@@ -118,7 +123,10 @@ namespace SimChip
             {
                 Log.Add(text);
             }
-            Console.WriteLine(text);
+            if (Echo)
+            {
+                Console.WriteLine(text);
+            }
         }
 
         byte[] ReadBytes(int count)
@@ -151,8 +159,8 @@ namespace SimChip
                 sum += frame[i];
             }
             frame[frame.Length - 1] = sum;
-            port.Write(frame, 0, frame.Length);
-            port.Flush();
+            output.Write(frame, 0, frame.Length);
+            output.Flush();
         }
 
         byte Handle(byte cmd, byte[] p, ref byte[] data)
