@@ -36,7 +36,7 @@ namespace GARLATIX {
         /// serial module whose RTS/DTR line goes to the chip's RST pin.
         /// </summary>
         public static string IspConnection = "半双工：\r\n请确认XHLink的连接：\r\nJ6.ISP            <--->    J6.GND\r\nJ2.3V3            <--->    J2.VCC\r\n" +
-            "请确认目标芯片与XHLink的连接：\r\nMCU.VCC           <--->    BririFen.3V3\r\nMCU.GND           <--->    BririFen.GND\r\nMCU.RST           <--->    BririFen.RST\r\nMCU.TOOL0(P40)    <--->    BririFen.DIO\r\n\r\n" +
+            "请确认目标芯片与XHLink的连接：\r\nMCU.VCC           <--->    XHLink.3V3\r\nMCU.GND           <--->    XHLink.GND\r\nMCU.RST           <--->    XHLink.RST\r\nMCU.TOOL0(P40)    <--->    XHLink.DIO\r\n\r\n" +
              "全双工：\r\nMCU.VCC                      <--->    串口模块.VCC\r\nMCU.GND                      <--->    串口模块.GND\r\nMCU.RST                      <--->    串口模块.RTS/DTR\r\nMCU.TOOL0(P40)               <--->    MCU.GND\r\nMCU.TOOLTxD(P12)/SWDIO(P51)  <--->    串口模块.RX\r\nMCU.TOOLRxD(P11)/SWCLK(P50)  <--->    串口模块.TX\r\n";
 
         public ClassHC32F175() {

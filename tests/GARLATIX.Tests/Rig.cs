@@ -11,16 +11,17 @@ namespace GARLATIX.Tests
 {
     /// <summary>
     /// The program as a user runs it: MainForm on its own UI thread, a pseudo-terminal pair
-    /// /dev/ttyUSB8 &lt;-&gt; /tmp/ttyUSB8.dev, and the simulated chip on the device end.
+    /// /dev/ttyUSBn &lt;-&gt; /tmp/ttyUSBn.dev (n from the process id, so that runs side by side
+    /// do not meet), and the simulated chip on the device end.
     /// </summary>
     public sealed class Rig : IDisposable
     {
-        const string Port = "/dev/ttyUSB8";
-        const string Device = "/tmp/ttyUSB8.dev";
+        static readonly string Port = "/dev/ttyUSB" + (100 + Process.GetCurrentProcess().Id % 9000);
+        static readonly string Device = "/tmp/" + Path.GetFileName(Port) + ".dev";
 
         public readonly MainForm Form;
         public readonly SimChip.SimChip Chip = new SimChip.SimChip();
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "garlatix-tests");
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "garlatix-tests-" + Path.GetFileName(Port));
         readonly Process socat;
 
         public Rig()
