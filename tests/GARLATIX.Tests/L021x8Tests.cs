@@ -99,6 +99,7 @@ namespace GARLATIX.Tests
 
         OTPForm OpenOtp()
         {
+            Rig.Wait(() => rig.On(() => !Application.OpenForms.OfType<OTPForm>().Any()), 10000);
             rig.Form.BeginInvoke((MethodInvoker)(() => rig.Form.button_OTP.PerformClick()));
             OTPForm otp = rig.Dialog<OTPForm>();
             Rig.Wait(() => rig.On(() => Box(otp, 0x1F).Text != ""), 30000);
