@@ -269,10 +269,12 @@ namespace GARLATIX
             }
             button_PCROP.Enabled = false;
             string name = SelectedMCU.MCUName;
-            uint otp, pcrop, en, bs, es;
+            uint otp = 0, pcrop = 0, en, bs, es;
             if (name == "HC32L031")
             {
-                if (ConnectL031CMD() != 0 || (rxtxS ? QueueS(5) : Queue(5)) != 0 || GetOption("OTP", out otp) != 0 || GetOption("PCROP", out pcrop) != 0)
+                // 与对话框的Set一样，选了LS指令集时用LS读取
+                Func<int> read = () => GetOption("OTP", out otp) != 0 || GetOption("PCROP", out pcrop) != 0 ? 1 : 0;
+                if (ConnectL031CMD() != 0 || (rxtxS ? QueueS(5) : Queue(5)) != 0 || (rxtxS ? LS(read) : read()) != 0)
                 {
                     return;
                 }
@@ -357,7 +359,8 @@ namespace GARLATIX
                     Crystal = uint.Parse(textBox_Crystal.Text);
                 }
                 DisorderEx = Convert.ToInt32(textBox_Disorder.Text, 16);
-                rxtxS = checkBox_LS.Enabled && checkBox_LS.Checked;
+                // 不用checkBox_LS.Enabled：Mono下对话框打开时主窗口的控件都为未启用
+                rxtxS = Array.IndexOf(LsChips, SelectedMCU.MCUName) >= 0 && checkBox_LS.Checked;
                 SerialPort_Communiction.PortName = comboBox_Port.Text;
                 SerialPort_Communiction.BaudRate = SelectedMCU.BootloaderBaudrate;
                 SerialPort_Communiction.ReadTimeout = 3000;
