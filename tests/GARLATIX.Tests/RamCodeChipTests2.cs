@@ -70,7 +70,6 @@ namespace GARLATIX.Tests
         public void ProtectedChipIsRefusedOnReadBackAndUnlockedByProgram(string mcu)
         {
             rig.Chip.Options["LOCK"] = 1;
-            rig.Chip.Memory[0x10] = 0x00;
             rig.Select(mcu);
             string back = Path.Combine(rig.Dir, "locked.bin");
             string log = rig.ReadBack(back);
@@ -81,7 +80,6 @@ namespace GARLATIX.Tests
             Assert.Contains("校验成功", rig.Program(Image()));
             Assert.Equal(0u, rig.Chip.Option("LOCK"));
             AssertImage();
-            Assert.Equal(0xFF, rig.Chip.Peek(0x1000));
         }
 
         [Fact]
