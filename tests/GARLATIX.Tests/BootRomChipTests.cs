@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Drawing;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -34,7 +33,6 @@ namespace GARLATIX.Tests
             T dialog = null;
             Rig.Wait(() => (dialog = rig.On(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f != rig.Form))) != null, 10000);
             answer(dialog);
-            Thread.Sleep(100);
             Rig.Wait(() => !rig.Form.Busy);
             // Mono's MessageBox never disposes its form, which stays owned by the main window and,
             // finalized at unload, throws from the finalizer thread
