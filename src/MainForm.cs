@@ -963,7 +963,7 @@ namespace GARLATIX
             Encrypted = lockWord != 0;
             if (Encrypted)
             {
-                LogInfo("MCU Flash被加密！");
+                LogInfo("MCU Flash被加密，擦除后解除加密");
             }
             return 0;
         }
@@ -977,11 +977,12 @@ namespace GARLATIX
         /// </summary>
         public int UploadCheckEncrypt()
         {
-            if (CheckEncrypt() != 0)
+            uint lockWord;
+            if (GetOption("LOCK", out lockWord) != 0)
             {
                 return 1;
             }
-            return Encrypted ? Fail("MCU Flash被加密！") : 0;
+            return lockWord != 0 ? Fail("MCU Flash被加密！") : 0;
         }
         public int UploadReadOutProtectionL008() { return UploadCheckEncrypt(); }
 

@@ -58,7 +58,7 @@ namespace GARLATIX.Tests
             rig.On(() => rig.Form.CheckBox_Encrypt.Checked = true);
             byte[] a = Rig.Pattern(0x200, 5);
             string log = rig.Program(rig.Hex("l021x8-locked", Rig.Seg(0, a)));
-            Assert.Contains("MCU Flash被加密！", log);
+            Assert.Contains("MCU Flash被加密，擦除后解除加密", log);
             Assert.Contains("加密成功", log);
             // flash bits only clear, so the zeros must have been erased for the image to verify
             Assert.Equal(a, rig.Memory(0, a.Length));
