@@ -714,25 +714,14 @@ namespace GARLATIX
         #region RAM代码
         public int DowanloadRamCodeCMD(uint ramAddr)
         {
-            byte[] code;
-            try
-            {
-                code = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, SelectedMCU.RamCodeBinFile));
-            }
-            catch (Exception ex)
-            {
-                return Fail("RAM代码：" + ex.Message);
-            }
             ramCodeAddr = ramAddr;
-            return WriteBlock("DowanloadRamCodeCMD", ramAddr, code, 0, code.Length, 1024);
+            return WriteRamCode("DowanloadRamCodeCMD", ramAddr);
         }
 
-        public int DowanLoadRamCodeDate(uint value) { return SetOption("RAMPARAM", value); }
-        public int ExecuteCMD() { return Exec("ExecuteCMD", ramCodeAddr); }
-        public int WriteRam() { return DowanloadRamCodeCMD(0x20000000); }
-        public int WriteRamL021() { return DowanloadRamCodeCMD(0x20000000); }
-
-        public int WriteRamCode(uint offset)
+        /// <summary>
+        /// 将SelectedMCU.RamCodeBinFile原样写到基地址+offset
+        /// </summary>
+        int WriteRamCode(string step, uint offset)
         {
             byte[] code;
             try
@@ -741,10 +730,17 @@ namespace GARLATIX
             }
             catch (Exception ex)
             {
-                return Fail("RAM代码：" + ex.Message);
+                return Fail(step + "：" + ex.Message);
             }
-            return WriteBlock("WriteRamCode", offset, code, 0, code.Length, 1024);
+            return WriteBlock(step, offset, code, 0, code.Length, 1024);
         }
+
+        public int DowanLoadRamCodeDate(uint value) { return SetOption("RAMPARAM", value); }
+        public int ExecuteCMD() { return Exec("ExecuteCMD", ramCodeAddr); }
+        public int WriteRam() { return DowanloadRamCodeCMD(0x20000000); }
+        public int WriteRamL021() { return DowanloadRamCodeCMD(0x20000000); }
+
+        public int WriteRamCode(uint offset) { return WriteRamCode("WriteRamCode", offset); }
 
         public int Jump(byte[] addr) { return Exec("Jump", BitConverter.ToUInt32(addr, 0)); }
         public int JumpCMD(byte[] addr) { return Exec("JumpCMD", BitConverter.ToUInt32(addr, 0)); }
@@ -1091,19 +1087,13 @@ namespace GARLATIX
         /// <summary>
         /// 创建/删除前重新连接并运行RAM代码
         /// </summary>
-        public void M056PCROPPre()
-        {
-            SerialPort_Communiction.BaudRate = SelectedMCU.BootloaderBaudrate;
-            if (ConnectM056CMD() == 0 && DowanloadRamCodeCMD(0x20000000) == 0 && DowanLoadRamCodeDate(Crystal) == 0)
-            {
-                ExecuteCMD();
-            }
-        }
+        public void M056PCROPPre() { PcropPre(ConnectM056CMD, Crystal); }
+        public void M036PCROPPre() { PcropPre(ConnectF155CMD, 10000000); }
 
-        public void M036PCROPPre()
+        void PcropPre(Func<int> connect, uint crystal)
         {
             SerialPort_Communiction.BaudRate = SelectedMCU.BootloaderBaudrate;
-            if (ConnectF155CMD() == 0 && DowanloadRamCodeCMD(0x20000000) == 0 && DowanLoadRamCodeDate(10000000) == 0)
+            if (connect() == 0 && DowanloadRamCodeCMD(0x20000000) == 0 && DowanLoadRamCodeDate(crystal) == 0)
             {
                 ExecuteCMD();
             }

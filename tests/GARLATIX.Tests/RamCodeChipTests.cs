@@ -45,9 +45,25 @@ namespace GARLATIX.Tests
         [InlineData("HC32M413")]
         [InlineData("HC32M423xAxx")]
         [InlineData("HC32M458/HC32F436")]
+        [InlineData("HC32A136")]
+        [InlineData("HC32L13xx8/HC32F030x8")]
+        [InlineData("HC32M112")]
+        [InlineData("HC32IV01J8TA")]
+        [InlineData("HC32L110x4xx/HC32F003x4xx")]
+        [InlineData("HC32L110x6xx/HC32F005x6xx")]
+        [InlineData("HC32F146x8/HC32M140x8")]
+        [InlineData("HC32F146xA/HC32M140xA")]
+        [InlineData("HC32L15xx8")]
+        [InlineData("HC32L15xxA")]
+        [InlineData("HC32A460")]
+        [InlineData("HC32D391")]
+        [InlineData("HC32F460xCxx")]
+        [InlineData("HC32F460xExx/HC32F45xxExx")]
+        [InlineData("HCWB392")]
         public void ProgramsAndReadsBack(string mcu)
         {
             rig.Select(mcu);
+            // 0x418..0x41F stays blank: the F460 group writes its option word there before the image
             byte[] a = Rig.Pattern(700, 1), b = Rig.Pattern(300, 2);
             string log = rig.Program(rig.Hex("image", Rig.Seg(0, a), Rig.Seg(0x2000, b)));
             Assert.Contains("校验成功", log);

@@ -9,13 +9,13 @@ namespace GARLATIX.Tests
     /// The read-protected, crystal-clocked and 0x418-option-word RAM-code chips, and PCROP on HC32M458.
     /// </summary>
     [Collection("rig")]
-    public class RamCodeChipTests2
+    public class RamCodeChipOptionTests
     {
         readonly Rig rig;
         // 0x418..0x41F stays blank: the F460 group writes its option word there before the image
         readonly byte[] a = Rig.Pattern(700, 3), b = Rig.Pattern(300, 4);
 
-        public RamCodeChipTests2(Rig rig)
+        public RamCodeChipOptionTests(Rig rig)
         {
             this.rig = rig;
             rig.Fresh();
@@ -30,35 +30,6 @@ namespace GARLATIX.Tests
         {
             Assert.Equal(a, rig.Memory(0, a.Length));
             Assert.Equal(b, rig.Memory(0x2000, b.Length));
-        }
-
-        [Theory]
-        [InlineData("HC32A136")]
-        [InlineData("HC32L13xx8/HC32F030x8")]
-        [InlineData("HC32M112")]
-        [InlineData("HC32IV01J8TA")]
-        [InlineData("HC32L110x4xx/HC32F003x4xx")]
-        [InlineData("HC32L110x6xx/HC32F005x6xx")]
-        [InlineData("HC32F146x8/HC32M140x8")]
-        [InlineData("HC32F146xA/HC32M140xA")]
-        [InlineData("HC32L15xx8")]
-        [InlineData("HC32L15xxA")]
-        [InlineData("HC32A460")]
-        [InlineData("HC32D391")]
-        [InlineData("HC32F460xCxx")]
-        [InlineData("HC32F460xExx/HC32F45xxExx")]
-        [InlineData("HCWB392")]
-        public void ProgramsAndReadsBack(string mcu)
-        {
-            rig.Select(mcu);
-            Assert.Contains("校验成功", rig.Program(Image()));
-            AssertImage();
-            string back = Path.Combine(rig.Dir, "back2.bin");
-            Assert.Contains("读取成功", rig.ReadBack(back));
-            byte[] flash = File.ReadAllBytes(back);
-            Assert.Equal(a, flash.Take(a.Length));
-            Assert.Equal(b, flash.Skip(0x2000).Take(b.Length));
-            Assert.Equal(0xFF, flash[0x2000 + b.Length]);
         }
 
         /// <summary>
