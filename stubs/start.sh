@@ -3,6 +3,7 @@
 # serial shim and the programs if missing, makes the pseudo-terminal pair /dev/ttyUSB9 <->
 # /tmp/ttyUSB9.dev, starts the simulated chip on the device end, then the program under Mono.
 # Usage: bash stubs/start.sh [target-file]
+# SIM_OPTIONS presets option words of the simulated chip (hex), e.g. SIM_OPTIONS="LOCK=1 PCROP_EN=1".
 set -euo pipefail
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 SHIM="$ROOT/stubs/libserialshim.so"
@@ -38,7 +39,7 @@ if [ ! -e "$PORT" ] || [ ! -e "$DEV" ]; then
     exit 1
 fi
 
-mono "$SIM" "$DEV" &
+mono "$SIM" "$DEV" ${SIM_OPTIONS:-} &
 SIM_PID=$!
 
 if [ -n "${DISPLAY:-}" ]; then
