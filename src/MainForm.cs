@@ -267,7 +267,6 @@ namespace GARLATIX
             {
                 return;
             }
-            button_PCROP.Enabled = false;
             string name = SelectedMCU.MCUName;
             uint otp = 0, pcrop = 0, en, bs, es;
             if (name == "HC32L031")
