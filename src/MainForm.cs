@@ -418,8 +418,7 @@ namespace GARLATIX
 
         public void RunErrorDisplay()
         {
-            LogInfo("操作失败！", InfoColor.Red);
-            EndJob();
+            Fail("操作失败！");
         }
 
         int Fail(string text)
