@@ -156,7 +156,7 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 100;
             // Seconds are cut, not rounded, to two decimals: 12.3456 is logged as "12.34".
             Double d2 = (System.DateTime.Now - d1).TotalMilliseconds / 1000;
-            string s = d2.ToString();
+            string s = d2.ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int n = s.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + s.Substring(0, n + 3) + "秒。");
             MainForm.MainForm1.ConnectFinish();

@@ -127,7 +127,7 @@ namespace GARLATIX
 
             // Elapsed time in seconds; keeping index + 3 characters leaves two decimals, so
             // "3.14159" gives index 1 and Substring(0, 4) = "3.14".
-            String strTime = ((DateTime.Now - dt).TotalMilliseconds / 1000).ToString();
+            String strTime = ((DateTime.Now - dt).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int index = strTime.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + strTime.Substring(0, index + 3) + "秒。");
 

@@ -129,7 +129,7 @@ namespace GARLATIX
 
             // Two decimals of elapsed seconds are kept: "12.3456" gives index 2 and Substring(0,
             // 5) = "12.34".
-            String strTime = ((DateTime.Now - dt).TotalMilliseconds / 1000).ToString();
+            String strTime = ((DateTime.Now - dt).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int index = strTime.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + strTime.Substring(0, index + 3) + "秒。");
 

@@ -123,7 +123,7 @@ namespace GARLATIX
 
             // TotalMilliseconds / 1000 gives seconds; index + 3 keeps two decimals, e.g. "5.0812"
             // → "5.08".
-            String strTime = ((DateTime.Now - dt).TotalMilliseconds / 1000).ToString();
+            String strTime = ((DateTime.Now - dt).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int index = strTime.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + strTime.Substring(0, index + 3) + "秒。");
 

@@ -121,7 +121,7 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 100;
 
             // Two decimal places of seconds are kept: "9.876" gives index 1 and "9.87".
-            String strTime = ((DateTime.Now - dt).TotalMilliseconds / 1000).ToString();
+            String strTime = ((DateTime.Now - dt).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int index = strTime.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + strTime.Substring(0, index + 3) + "秒。");
 

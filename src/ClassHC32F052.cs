@@ -202,9 +202,8 @@ namespace GARLATIX
             //写入完成
             TimeSpan ts = DateTime.Now - dt1;
             // Seconds are turned into text and cut to two decimals. For example, 12.3456 gives
-            // idex 2 and Substring(0, 5) yields "12.34", while Math.Min keeps a shorter value such
-            // as "12.3" whole.
-            string interval = (ts.TotalMilliseconds / 1000).ToString();
+            // idex 2 and Substring(0, 5) yields "12.34".
+            string interval = (ts.TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int idex = interval.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + interval.Substring(0, Math.Min(idex + 3, interval.Length)) + "秒。");
             MainForm.MainForm1.ConnectFinish();

@@ -174,7 +174,7 @@ namespace GARLATIX
             TimeSpan ts = DateTime.Now - dt1;
             // Trims to two decimals; for example, 3.14159 gives idex 1, and Substring(0, 4) yields
             // "3.14".
-            string interval = (ts.TotalMilliseconds / 1000).ToString();
+            string interval = (ts.TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int idex = interval.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + interval.Substring(0, Math.Min(idex + 3, interval.Length)) + "秒。");
             MainForm.MainForm1.ConnectFinish();

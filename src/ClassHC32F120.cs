@@ -131,7 +131,7 @@ namespace GARLATIX
             if (MainForm.MainForm1.EncryptProcess("M012") != 0) { return; }
             MainForm.MainForm1.ProgressBarvalue = 100;
             // The log keeps two digits after the dot, e.g. "3.14159" becomes "3.14".
-            string strVaule = ((DateTime.Now - time1).TotalMilliseconds / 1000).ToString();
+            string strVaule = ((DateTime.Now - time1).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int dotIndex = strVaule.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + strVaule.Substring(0, dotIndex + 3) + "秒。");
 

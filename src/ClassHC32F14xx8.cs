@@ -161,7 +161,7 @@ namespace GARLATIX
             TimeSpan ts = DateTime.Now - dt1;
             // Trims to two decimals; for example, 45.678 gives idex 2, and Substring(0, 5) yields
             // "45.67".
-            string interval = (ts.TotalMilliseconds/1000).ToString();
+            string interval = (ts.TotalMilliseconds/1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int idex = interval.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + interval.Substring(0, Math.Min(idex + 3, interval.Length)) + "秒。");
             MainForm.MainForm1.ConnectFinish();

@@ -164,7 +164,7 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 100;
             // The elapsed time is in seconds, and two digits after the dot are kept, e.g.
             // "12.3456" is logged as "12.34".
-            string strVaule = ((DateTime.Now - time1).TotalMilliseconds / 1000).ToString();
+            string strVaule = ((DateTime.Now - time1).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int dotIndex = strVaule.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + strVaule.Substring(0, dotIndex + 3) + "秒。");
 

@@ -165,9 +165,9 @@ namespace GARLATIX
 
             //写入完成
             TimeSpan ts = DateTime.Now - dt1;
-            // Trims to two decimals; for example, "0.5" gives idex 1, and Math.Min(4, 3) keeps all
-            // three characters.
-            string interval = (ts.TotalMilliseconds / 1000).ToString();
+            // Trims to two decimals; for example, 0.5 is written "0.500000", gives idex 1, and
+            // Math.Min(4, 8) keeps "0.50".
+            string interval = (ts.TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int idex = interval.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + interval.Substring(0, Math.Min(idex + 3, interval.Length)) + "秒。");
             MainForm.MainForm1.ConnectFinish();

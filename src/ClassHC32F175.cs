@@ -127,9 +127,8 @@ namespace GARLATIX {
                         }
                     }
                     else {
-                        // The single-page form has no try block. Text that does not parse
-                        // therefore throws out of this thread before ConnectFinish runs.
-                        start = Convert.ToUInt32(page);
+                        // Entries that are not unsigned numbers are skipped.
+                        if (!uint.TryParse(page, out start)) continue;
                         if (start + 1 > Convert.ToUInt32(MainForm1.SelectedMCU.PageCount) && MainForm1.SelectedMCU.MCUName != "HC32F175") {
                             continue;
                         }
@@ -229,7 +228,7 @@ namespace GARLATIX {
             MainForm1.ProgressBarvalue = 100;
             // Elapsed seconds are cut to at most two decimals. For "12.3456", endindex is 2, so 5
             // characters are kept, giving "12.34".
-            string strtime = ((DateTime.Now - starttime).TotalMilliseconds / 1000).ToString();
+            string strtime = ((DateTime.Now - starttime).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int endindex = strtime.IndexOf(".");
             MainForm1.LogInfo("连接时间" + strtime.Substring(0, Math.Min(endindex + 3, strtime.Length)) + "秒。");
             MainForm1.ConnectFinish();

@@ -298,13 +298,13 @@ namespace GARLATIX
 
             //计算程序运行的时间//
             //Calculate the program running time//
-            string TimesOder = ((System.DateTime.Now - TimeBegin).TotalMilliseconds / 1000).ToString();
+            string TimesOder = ((System.DateTime.Now - TimeBegin).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
 
             //时间日志//
             //Time log//
             int PointPlac = TimesOder.IndexOf(".");
             // Time runs from before the handshake and is cut two places after the first '.'
-            // without rounding: 15.678 gives index 2, Min(5, 6) = 5, logging 15.67. Write and
+            // without rounding: 15.678 gives index 2, Min(5, 9) = 5, logging 15.67. Write and
             // verify pass "Normal" while the lock step passes "M020".
             MainForm.MainForm1.LogInfo("连接时间" + TimesOder.Substring(0, Math.Min(PointPlac + 3, TimesOder.Length)) + "秒。");
 

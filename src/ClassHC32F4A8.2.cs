@@ -219,7 +219,7 @@ MCU.MODE           <--->    MCU.VCC
             MainForm1.ProgressBarvalue = 100;
 
             // Seconds cut to two decimals, for example 7.891 gives "7.89".
-            string timespan = ((DateTime.Now - dt1).TotalMilliseconds / 1000).ToString();
+            string timespan = ((DateTime.Now - dt1).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int index = timespan.IndexOf(".");
 
             MainForm1.LogInfo("连接时间" + timespan.Substring(0, index + 3) + "秒。");

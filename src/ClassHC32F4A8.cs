@@ -298,13 +298,13 @@ namespace GARLATIX
 
             //计算程序运行的时间//
             //Calculate the program running time//
-            string TimesOder = ((System.DateTime.Now - TimeBegin).TotalMilliseconds / 1000).ToString();
+            string TimesOder = ((System.DateTime.Now - TimeBegin).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
 
             //时间日志//
             //Time log//
             int PointPlac = TimesOder.IndexOf(".");
             // Elapsed time counts from before connecting and keeps two digits after the first '.'
-            // without rounding: 4.987 gives index 1, Min(4, 5) = 4, logging 4.98. Programming uses
+            // without rounding: 4.987 gives index 1, Min(4, 8) = 4, logging 4.98. Programming uses
             // the "Normal" mode string, locking "M020".
             MainForm.MainForm1.LogInfo("连接时间" + TimesOder.Substring(0, Math.Min(PointPlac + 3, TimesOder.Length)) + "秒。");
 

@@ -134,7 +134,7 @@ MCU.RSTB          <--->    串口模块.RTS/DTR
                                 continue;
                             }
                             // A malformed range is swallowed by the catch and skipped. The
-                            // single-page branch has no such catch.
+                            // single-page branch skips a malformed page through TryParse.
                             MainForm1.CheckSumL048(startPage, endPage);
                         }
                         catch
@@ -143,7 +143,7 @@ MCU.RSTB          <--->    串口模块.RTS/DTR
                     }
                     else
                     {
-                        startPage = System.Convert.ToUInt32(v);
+                        if (!UInt32.TryParse(v, out startPage)) continue;
                         if (startPage + 1 > System.Convert.ToUInt32(MainForm1.SelectedMCU.PageCount))
                         {
                             continue;
@@ -242,7 +242,7 @@ MCU.RSTB          <--->    串口模块.RTS/DTR
 
                 MainForm1.ProgressBarvalue = 100;
 
-                string timespan = ((DateTime.Now - dt1).TotalMilliseconds / 1000).ToString();
+                string timespan = ((DateTime.Now - dt1).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
                 int index = timespan.IndexOf(".");
 
                 MainForm1.LogInfo("连接时间" + timespan.Substring(0, index + 3) + "秒。");
@@ -325,7 +325,7 @@ MCU.RSTB          <--->    串口模块.RTS/DTR
                 MainForm1.ProgressBarvalue = 100;
 
                 // Seconds trimmed to two decimals, for example 2.718 gives "2.71".
-                string timespan = ((DateTime.Now - dt1).TotalMilliseconds / 1000).ToString();
+                string timespan = ((DateTime.Now - dt1).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
                 int index = timespan.IndexOf(".");
 
                 MainForm1.LogInfo("连接时间" + timespan.Substring(0, index + 3) + "秒。");

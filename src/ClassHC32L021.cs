@@ -121,7 +121,7 @@ namespace GARLATIX
                     {
                         // A single page number uses the same bound: with PageCount 128, 127 is
                         // summed and 128 is skipped.
-                        startIndex = Convert.ToUInt32(item);                        
+                        if (!UInt32.TryParse(item, out startIndex)) continue;
                         if (startIndex + 1 > Convert.ToUInt32(MainForm.MainForm1.SelectedMCU.PageCount))
                         {
                             continue;

@@ -176,7 +176,7 @@ namespace GARLATIX
             // Elapsed time in seconds, with at most two digits kept after the point, e.g. 12.3456
             // s is logged as 12.34.
             double Time = TimeOut.TotalMilliseconds / 1000.0;
-            string Time_Str = Time.ToString();
+            string Time_Str = Time.ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int index = Time_Str.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + Time_Str.Substring(0, index + 3) + "秒。");
 

@@ -149,7 +149,7 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 100;
 
             // Seconds with two decimals, e.g. "4.567" gives index 1 and Substring(0, 4) = "4.56".
-            String strTime = ((DateTime.Now-dt).TotalMilliseconds/1000).ToString();
+            String strTime = ((DateTime.Now-dt).TotalMilliseconds/1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int index = strTime.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + strTime.Substring(0, index+3)+"秒。");
 

@@ -317,7 +317,7 @@ namespace GARLATIX
                     // Elapsed time with at most two digits kept after the point, e.g. 3.14159 s is
                     // logged as 3.14.
                     double EncryptTime = EncryptTimeOut.TotalMilliseconds / 1000.0;
-                    string EncryptTime_Str = EncryptTime.ToString();
+                    string EncryptTime_Str = EncryptTime.ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
                     int encryptIndex = EncryptTime_Str.IndexOf(".");
                     MainForm.MainForm1.LogInfo("连接时间" + EncryptTime_Str.Substring(0, encryptIndex + 3) + "秒。");
 
@@ -405,7 +405,7 @@ namespace GARLATIX
                     //计算时间
                     TimeSpan EncryptTimeOut = DateTime.Now - Time_Start;
                     double EncryptTime = EncryptTimeOut.TotalMilliseconds / 1000.0;
-                    string EncryptTime_Str = EncryptTime.ToString();
+                    string EncryptTime_Str = EncryptTime.ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
                     int encryptIndex = EncryptTime_Str.IndexOf(".");
                     MainForm.MainForm1.LogInfo("连接时间" + EncryptTime_Str.Substring(0, encryptIndex + 3) + "秒。");
 
@@ -477,7 +477,7 @@ namespace GARLATIX
             TimeSpan TimeOut = DateTime.Now - Time_Start;
             // Elapsed time with at most two digits kept after the point.
             double Time = TimeOut.TotalMilliseconds / 1000.0;
-            string Time_Str = Time.ToString();
+            string Time_Str = Time.ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int index = Time_Str.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + Time_Str.Substring(0, index + 3) + "秒。");
 

@@ -164,7 +164,7 @@ namespace GARLATIX
                         }
                         else
                         {
-                            startpage = Convert.ToUInt32(S);
+                            if (!UInt32.TryParse(S, out startpage)) continue;
                             // The same zero-based bound as for ranges, applied to a single page.
                             if (startpage + 1 > Convert.ToUInt32(MainForm.MainForm1.SelectedMCU.PageCount))
                                 continue;
@@ -205,7 +205,7 @@ namespace GARLATIX
                         }
                         else
                         {
-                            startpage = Convert.ToUInt32(S);
+                            if (!UInt32.TryParse(S, out startpage)) continue;
                             if (startpage + 1 > Convert.ToUInt32(MainForm.MainForm1.SelectedMCU.PageCount))
                                 continue;
                             MainForm.MainForm1.CheckSumL048S(startpage);
@@ -297,8 +297,8 @@ namespace GARLATIX
                     if (MainForm.MainForm1.EncryptProcessL050(false) != FUNCTION_OK) return;
                     MainForm.MainForm1.ProgressBarvalue = 100;
                     // Seconds are shortened by cutting the text two characters after the dot:
-                    // "1.23456" gives num=1, Min(4, 7)=4, so "1.23" is logged.
-                    string result = ((DateTime.Now - StartTime).TotalMilliseconds / 1000).ToString();
+                    // "1.234560" gives num=1, Min(4, 8)=4, so "1.23" is logged.
+                    string result = ((DateTime.Now - StartTime).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
                     int num = result.IndexOf(".");
                     MainForm.MainForm1.LogInfo("连接时间" + result.Substring(0, Math.Min(num + 3, result.Length)) + "秒。");
                     MainForm.MainForm1.ConnectFinish();
@@ -346,7 +346,7 @@ namespace GARLATIX
                 {
                     if (MainForm.MainForm1.EncryptProcessL050S (false) != FUNCTION_OK) return;
                     MainForm.MainForm1.ProgressBarvalue = 100;
-                    string result = ((DateTime.Now - StartTime).TotalMilliseconds / 1000).ToString();
+                    string result = ((DateTime.Now - StartTime).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
                     int num = result.IndexOf(".");
                     MainForm.MainForm1.LogInfo("连接时间" + result.Substring(0, Math.Min(num + 3, result.Length)) + "秒。");
                     MainForm.MainForm1.ConnectFinish();
@@ -389,7 +389,7 @@ namespace GARLATIX
             // Same seconds formatting as the early exit: "0.5" gives i=1, Min(4, 3)=3, so the
             // whole "0.5" is kept.
             TimeSpan timeSpan = DateTime.Now - StartTime;
-            string result1 = ((timeSpan.TotalMilliseconds) / 1000).ToString();
+            string result1 = ((timeSpan.TotalMilliseconds) / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int i = result1.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + result1.Substring(0, Math.Min(i + 3, result1.Length)) + "秒。");
             MainForm.MainForm1.ConnectFinish();

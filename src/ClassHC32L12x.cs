@@ -174,9 +174,8 @@ MCU.RSTB          <--->    串口模块.RTS/DTR
                         }
                         else
                         {
-                            // The single-page form is outside any try, so text that is not a
-                            // number throws here.
-                            checkPageStart = Convert.ToUInt32(item);
+                            // Entries that are not unsigned numbers are skipped.
+                            if (!uint.TryParse(item, out checkPageStart)) continue;
                             // With PageCount 256, page 255 is checked and page 256 is skipped.
                             if (checkPageStart + 1 > Convert.ToUInt32(MainForm.MainForm1.SelectedMCU.PageCount))
                             {
@@ -248,7 +247,7 @@ MCU.RSTB          <--->    串口模块.RTS/DTR
                         }
                         else
                         {
-                            checkPageStart = Convert.ToUInt32(item);
+                            if (!uint.TryParse(item, out checkPageStart)) continue;
                             if (checkPageStart + 1 > Convert.ToUInt32(MainForm.MainForm1.SelectedMCU.PageCount))
                             {
                                 continue;
@@ -491,9 +490,9 @@ MCU.RSTB          <--->    串口模块.RTS/DTR
             MainForm.MainForm1.ProgressBarvalue = 100;
 
             TimeSpan ts = DateTime.Now - connectStart;
-            // Elapsed seconds as text. For example, 12345.6 ms gives "12.3456", and keeping
+            // Elapsed seconds as text. For example, 12345.6 ms gives "12.345600", and keeping
             // characters up to pos+3 shows "12.34".
-            connectTotalTime = (ts.TotalMilliseconds / 1000).ToString();
+            connectTotalTime = (ts.TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             pos = connectTotalTime.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + connectTotalTime.Substring(0, pos + 3) + "秒。");
             MainForm.MainForm1.ConnectFinish();

@@ -195,7 +195,7 @@ MCU.MODE          <--->    MCU.VCC
             MainForm.MainForm1.ProgressBarvalue = 100;
 
             // Same elapsed-time format as HC32L12x: seconds cut to two decimal places.
-            string connectTotalTime = ((System.DateTime.Now - connectStart).TotalMilliseconds / 1000).ToString();
+            string connectTotalTime = ((System.DateTime.Now - connectStart).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int pos = connectTotalTime.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + connectTotalTime.Substring(0, pos + 3) + "秒。");
             MainForm.MainForm1.ConnectFinish();

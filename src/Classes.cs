@@ -132,12 +132,10 @@ namespace GARLATIX {
             if(MainForm.MainForm1.EncryptProcess("M012") != 0) return;
             MainForm.MainForm1.ProgressBarvalue = 100;
 
-            string useTime = ((DateTime.Now - startTime).TotalMilliseconds / 1000).ToString();
+            string useTime = ((DateTime.Now - startTime).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int sWhere = useTime.IndexOf(".");
-            // useTime holds seconds as text. When it has a decimal point, Substring keeps two
-            // digits after it, e.g. "3.14159" becomes "3.14". When the value is whole, IndexOf
-            // returns -1 and Substring(0, 2) keeps only the first two characters. A one-character
-            // value such as "5" then makes Substring throw.
+            // useTime holds seconds as text with six decimals and a '.', whatever the value or the
+            // culture. Substring keeps two digits after the point, e.g. "3.141590" becomes "3.14".
             MainForm.MainForm1.LogInfo("连接时间" + useTime.Substring(0, sWhere + 3) + "秒。");
 
             MainForm.MainForm1.ConnectFinish();
@@ -274,9 +272,8 @@ namespace GARLATIX {
                         
                         }
                     } else {
-                        // A single page is converted outside any try block, so non-numeric text
-                        // here throws out of the thread rather than being skipped.
-                        pageStart = Convert.ToUInt32(pages);
+                        // Entries that are not unsigned numbers are skipped.
+                        if (!uint.TryParse(pages, out pageStart)) continue;
 
                         // The same zero-based bound as for ranges: page numbers equal to or above
                         // PageCount are ignored.
@@ -371,11 +368,9 @@ namespace GARLATIX {
             MainForm.MainForm1.ProgressBarvalue = 100;
             
 
-            string useTime = ((DateTime.Now - startTime).TotalMilliseconds / 1000).ToString();
+            string useTime = ((DateTime.Now - startTime).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int sWhere = useTime.IndexOf(".");
-            // Same two-decimal cut as the other connect threads. It depends on ToString producing
-            // a '.' decimal separator; under a culture that uses ',' IndexOf returns -1, and only
-            // the first two characters are kept.
+            // Same two-decimal cut as the other connect threads.
             MainForm.MainForm1.LogInfo("连接时间" + useTime.Substring(0, sWhere + 3) + "秒。");
 
             MainForm.MainForm1.ConnectFinish();
@@ -482,7 +477,7 @@ namespace GARLATIX {
             if(MainForm.MainForm1.EncryptProcess("M039") != 0) return;
             MainForm.MainForm1.ProgressBarvalue = 100;
 
-            string useTime = ((DateTime.Now - startTime).TotalMilliseconds/1000).ToString();
+            string useTime = ((DateTime.Now - startTime).TotalMilliseconds/1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int sWhere = useTime.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + useTime.Substring(0, sWhere + 3) + "秒。");
 
@@ -588,7 +583,7 @@ namespace GARLATIX {
             if(MainForm.MainForm1.EncryptProcess("M039") != 0) return;
             MainForm.MainForm1.ProgressBarvalue = 100;
 
-            string useTime = ((DateTime.Now - startTime).TotalMilliseconds / 1000).ToString();
+            string useTime = ((DateTime.Now - startTime).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int sWhere = useTime.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + useTime.Substring(0, sWhere + 3) + "秒。");
 
@@ -718,7 +713,7 @@ namespace GARLATIX {
             MainForm.MainForm1.ProgressBarvalue = 100;
 
 
-            string useTime = ((DateTime.Now - startTime).TotalMilliseconds / 1000).ToString();
+            string useTime = ((DateTime.Now - startTime).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int sWhere = useTime.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + useTime.Substring(0, sWhere + 3) + "秒。");
 

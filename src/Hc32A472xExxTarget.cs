@@ -124,7 +124,7 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 100;
 
             // Seconds with two decimals: "7.2519" gives index 1, so Substring(0, 4) = "7.25".
-            String strTime = ((DateTime.Now - dt).TotalMilliseconds / 1000).ToString();
+            String strTime = ((DateTime.Now - dt).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int index = strTime.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + strTime.Substring(0, index + 3) + "秒。");
 

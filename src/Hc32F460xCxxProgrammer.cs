@@ -331,15 +331,14 @@ namespace GARLATIX
 
             //计算程序运行的时间//
             //Calculate the program running time//
-            string TimesOder = ((System.DateTime.Now - TimeBegin).TotalMilliseconds / 1000).ToString();
+            string TimesOder = ((System.DateTime.Now - TimeBegin).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
 
             //时间日志//
             //Time log//
             int PointPlac = TimesOder.IndexOf(".");
             // TimeBegin was taken before the handshake, so the logged time includes connecting.
             // The text is cut two characters past the first '.', truncating rather than rounding:
-            // 12.3456 gives index 2 and Min(5, 7) = 5, logging 12.34; a whole value such as 5 has
-            // no '.', so index -1 gives Min(2, 1) = 1 and keeps 5.
+            // 12.3456 is written "12.345600", which gives index 2 and Min(5, 9) = 5, logging 12.34.
             MainForm.MainForm1.LogInfo("连接时间" + TimesOder.Substring(0, Math.Min(PointPlac + 3, TimesOder.Length)) + "秒。");
 
             //连接完成//

@@ -329,14 +329,14 @@ namespace GARLATIX
 
             //计算程序运行的时间//
             //Calculate the program running time//
-            string TimesOder = ((System.DateTime.Now - TimeBegin).TotalMilliseconds / 1000).ToString();
+            string TimesOder = ((System.DateTime.Now - TimeBegin).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
 
             //时间日志//
             //Time log//
             int PointPlac = TimesOder.IndexOf(".");
             // Seconds are measured from TimeBegin, set before connecting, and trimmed to two
-            // digits after the first '.' without rounding: 7.891 gives index 1 and Min(4, 5) = 4,
-            // logging 7.89; 2.5 gives Min(4, 3) = 3 and keeps 2.5.
+            // digits after the first '.' without rounding: 7.891 gives index 1 and Min(4, 8) = 4,
+            // logging 7.89; 2.5 is written "2.500000" and logged as 2.50.
             MainForm.MainForm1.LogInfo("连接时间" + TimesOder.Substring(0, Math.Min(PointPlac + 3, TimesOder.Length)) + "秒。");
 
             //连接完成//

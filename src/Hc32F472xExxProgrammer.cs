@@ -129,7 +129,7 @@ namespace GARLATIX
             if (MainForm.MainForm1.EncryptProcess("M020") != 0) { return; }
             MainForm.MainForm1.ProgressBarvalue = 100;
             // The log keeps two digits after the dot, e.g. "9.876" becomes "9.87".
-            string strVaule = ((DateTime.Now - time1).TotalMilliseconds / 1000).ToString();
+            string strVaule = ((DateTime.Now - time1).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int dotIndex = strVaule.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + strVaule.Substring(0, dotIndex + 3) + "秒。");
 

@@ -221,7 +221,7 @@ MCU.MODE           <--->    MCU.VCC
             MainForm1.ProgressBarvalue = 100;
 
             // Elapsed seconds cut to two decimals, for example 12.3456 gives "12.34".
-            string timespan = ((DateTime.Now - dt1).TotalMilliseconds / 1000).ToString();
+            string timespan = ((DateTime.Now - dt1).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int index = timespan.IndexOf(".");
 
             MainForm1.LogInfo("连接时间" + timespan.Substring(0, index + 3) + "秒。");

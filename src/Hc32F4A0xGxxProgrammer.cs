@@ -299,13 +299,13 @@ namespace GARLATIX
 
             //计算程序运行的时间//
             //Calculate the program running time//
-            string TimesOder = ((System.DateTime.Now - TimeBegin).TotalMilliseconds / 1000).ToString();
+            string TimesOder = ((System.DateTime.Now - TimeBegin).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
 
             //时间日志//
             //Time log//
             int PointPlac = TimesOder.IndexOf(".");
             // Duration is measured from before connecting and truncated two digits after the first
-            // '.': 9.2049 gives index 1, Min(4, 6) = 4, logging 9.20. Programming and verify use
+            // '.': 9.2049 gives index 1, Min(4, 8) = 4, logging 9.20. Programming and verify use
             // the "Normal" mode string, the lock step "M020".
             MainForm.MainForm1.LogInfo("连接时间" + TimesOder.Substring(0, Math.Min(PointPlac + 3, TimesOder.Length)) + "秒。");
 

@@ -300,13 +300,13 @@ namespace GARLATIX
 
             //计算程序运行的时间//
             //Calculate the program running time//
-            string TimesOder = ((System.DateTime.Now - TimeBegin).TotalMilliseconds / 1000).ToString();
+            string TimesOder = ((System.DateTime.Now - TimeBegin).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
 
             //时间日志//
             //Time log//
             int PointPlac = TimesOder.IndexOf(".");
             // Timing starts before the handshake and is truncated two places after the first '.':
-            // 21.0567 gives index 2, Min(5, 7) = 5, logging 21.05. Write and verify pass "Normal",
+            // 21.0567 gives index 2, Min(5, 9) = 5, logging 21.05. Write and verify pass "Normal",
             // locking passes "M020".
             MainForm.MainForm1.LogInfo("连接时间" + TimesOder.Substring(0, Math.Min(PointPlac + 3, TimesOder.Length)) + "秒。");
 

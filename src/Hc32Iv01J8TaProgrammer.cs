@@ -277,7 +277,7 @@ MCU.MODE          <--->    MCU.VCC
             MainForm1.ProgressBarvalue = 100;
 
             // Seconds trimmed to two decimals, for example 5.4321 gives "5.43".
-            string timespan = ((DateTime.Now - dt1).TotalMilliseconds / 1000).ToString();
+            string timespan = ((DateTime.Now - dt1).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int index = timespan.IndexOf(".");
 
             MainForm1.LogInfo("连接时间" + timespan.Substring(0, index + 3) + "秒。");

@@ -165,8 +165,8 @@ namespace GARLATIX
             if (MainForm.MainForm1.EncryptProcess() != FUNCTION_OK) return;
             MainForm.MainForm1.ProgressBarvalue = 100;
             TimeSpan timeSpan = DateTime.Now - StartTime;
-            string result = ((timeSpan.TotalMilliseconds) / 1000).ToString();
-            // Cuts the text two characters after the dot: "2.71828" gives i=1, Min(4, 7)=4, so
+            string result = ((timeSpan.TotalMilliseconds) / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
+            // Cuts the text two characters after the dot: "2.718280" gives i=1, Min(4, 8)=4, so
             // "2.71" is logged.
             int i = result.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + result.Substring(0, Math.Min(i + 3, result.Length)) + "秒。");

@@ -208,7 +208,7 @@ namespace GARLATIX
             // Elapsed time with at most two digits kept after the point, e.g. 5.678 s is logged as
             // 5.67.
             double Time = TimeOut.TotalMilliseconds / 1000.0;
-            string Time_Str = Time.ToString();
+            string Time_Str = Time.ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int index = Time_Str.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + Time_Str.Substring(0, index + 3) + "秒。");
 

@@ -165,8 +165,8 @@ namespace GARLATIX
             if (MainForm.MainForm1.EncryptProcess() != FUNCTION_OK) return;
             MainForm.MainForm1.ProgressBarvalue = 100;
             TimeSpan timeSpan = DateTime.Now - StartTime;
-            string result = ((timeSpan.TotalMilliseconds) / 1000).ToString();
-            // Keeps at most two digits after the dot: "3.14159" gives i=1, Min(4, 7)=4, so "3.14"
+            string result = ((timeSpan.TotalMilliseconds) / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
+            // Keeps at most two digits after the dot: "3.141590" gives i=1, Min(4, 8)=4, so "3.14"
             // is logged.
             int i = result.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + result.Substring(0, Math.Min(i + 3, result.Length)) + "秒。");

@@ -69,7 +69,7 @@ namespace GARLATIX.Tests
             byte[] a = Rig.Pattern(1001, 3), b = Rig.Pattern(77, 4);
             string log = rig.Program(rig.Hex("l", Rig.Seg(0, a), Rig.Seg(0x4010, b)));
             Assert.Contains("校验成功", log);
-            Assert.Contains("连接时间", log);
+            Assert.Matches(@"连接时间\d+[.,]\d+秒", log);
             AssertSet(ls);
             string back = Path.Combine(rig.Dir, "l.bin");
             Assert.Contains("读取成功", rig.ReadBack(back));
@@ -96,7 +96,8 @@ namespace GARLATIX.Tests
             int pages = int.Parse(rig.Form.SelectedMCU.PageCount);
             Assert.Contains("全片校验和：" + sum(0, pages - 1), CheckSum(""));
             AssertSet(ls);
-            string log = CheckSum("0,3,5-8");
+            // a page number past the uint range is skipped
+            string log = CheckSum("0,3,99999999999,5-8");
             Assert.Contains("第0页校验和：" + sum(0, 0), log);
             Assert.Contains("第3页校验和：" + sum(3, 3), log);
             Assert.Contains("第5-8页校验和：" + sum(5, 8), log);

@@ -67,7 +67,7 @@ namespace GARLATIX.Tests
             byte[] a = Rig.Pattern(700, 1), b = Rig.Pattern(300, 2);
             string log = rig.Program(rig.Hex("image", Rig.Seg(0, a), Rig.Seg(0x2000, b)));
             Assert.Contains("校验成功", log);
-            Assert.Contains("连接时间", log);
+            Assert.Matches(@"连接时间\d+[.,]\d+秒", log);
             Assert.Equal(a, rig.Memory(0, a.Length));
             Assert.Equal(b, rig.Memory(0x2000, b.Length));
             string back = Path.Combine(rig.Dir, "back.bin");

@@ -26,6 +26,8 @@ namespace GARLATIX.Tests
 
         public Rig()
         {
+            // a user whose culture writes numbers with a decimal comma
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("de-DE");
             Directory.CreateDirectory(Dir);
             File.Delete(Port);
             File.Delete(Device);
