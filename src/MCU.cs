@@ -264,7 +264,8 @@ namespace GARLATIX
         private void Button_Exe_Click(object sender, EventArgs e)
         {
             Cursor = Cursors.WaitCursor;
-            for (ushort index = 0; index < otpLength; index++)
+            int result = 0;
+            for (ushort index = 0; index < otpLength && result == 0; index++)
             {
                 // Each box is found by its name "textBox" plus the offset in two hex digits, the
                 // same name the constructor gave it. Controls.Find returns an array, so indexing
@@ -274,31 +275,31 @@ namespace GARLATIX
                 if (temp != null)
                 {
                     // Locked boxes were already programmed, so only the editable ones are written.
-                    // An editable box left empty or holding non-hex text makes Convert.ToByte
-                    // throw and stops the loop part way.
+                    // An editable box left empty is written as FF, the blank value.
                     if (temp.ReadOnly == false)
                     {
-                        byte[] data = new byte[] { Convert.ToByte(temp.Text, 16) };
+                        byte[] data = new byte[] { Convert.ToByte(temp.Text == "" ? "FF" : temp.Text, 16) };
                         if (MainForm.MainForm1.SelectedMCU.MCUName == "HC32L021x8xx")
                         {
                             // The offset is the loop index turned into two little-endian bytes. It
                             // is relative to the base address set in LoadThread, so offset 0x12
                             // goes to otpStartAddr + 0x12.
-                            MainForm.MainForm1.WriteL021(BitConverter.GetBytes(index), data);
+                            result = MainForm.MainForm1.WriteL021(BitConverter.GetBytes(index), data);
                         }
                         else
                         {
-                            MainForm.MainForm1.WriteL022(BitConverter.GetBytes(index), data);
+                            result = MainForm.MainForm1.WriteL022(BitConverter.GetBytes(index), data);
                         }
                     }
                 }
             }
             Cursor = Cursors.Arrow;
             // Closing here fires FormClosed too, so ConnectFinish is called both from the handler
-            // and on the next line. The success message is logged without checking the write
-            // results.
+            // and at the end. The first failed write stops the loop, has logged its reason,
+            // and leaves out the success message.
             Close();
-            MainForm.MainForm1.LogInfo("写OTP成功！");
+            if (result == 0)
+                MainForm.MainForm1.LogInfo("写OTP成功！");
             MainForm.MainForm1.ConnectFinish();
         }
 

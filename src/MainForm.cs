@@ -881,14 +881,14 @@ namespace GARLATIX
             return ReadBlock("UploadL021", offset, data, 0, length);
         }
 
-        public void WriteL021(byte[] offset, byte[] data)
+        public int WriteL021(byte[] offset, byte[] data)
         {
-            Command("WriteL021", WRITE, Join(Args(BitConverter.ToUInt16(offset, 0)), data));
+            return Command("WriteL021", WRITE, Join(Args(BitConverter.ToUInt16(offset, 0)), data));
         }
 
-        public void WriteL022(byte[] offset, byte[] data)
+        public int WriteL022(byte[] offset, byte[] data)
         {
-            Command("WriteL022", WRITE, Join(Args(BitConverter.ToUInt16(offset, 0)), data));
+            return Command("WriteL022", WRITE, Join(Args(BitConverter.ToUInt16(offset, 0)), data));
         }
 
         public int WriteDisorderProcess(byte[] addr, byte[] data)

@@ -58,7 +58,7 @@ namespace GARLATIX
             }
             if (MainForm.MainForm1.SelectedMCU.MCUName == "HC32M458/HC32F436")
             {
-                UInt16 bs = 1, es = 2;
+                UInt16 bs = 0, es = 0;
                 try { bs = Convert.ToUInt16(textBox_BeginSec.Text, 10); es = Convert.ToUInt16(textBox_EndSec.Text, 10); } catch { }
                 if (bs == 0 || bs > 511) { DialogResult r = MessageBox.Show("保护起始扇区：1-511", "数据格式错误！！！", MessageBoxButtons.OK, MessageBoxIcon.Exclamation); return; }
                 if (bs > es || es > 511) { DialogResult r = MessageBox.Show("保护结束扇区：保护起始扇区-511", "数据格式错误！！！", MessageBoxButtons.OK, MessageBoxIcon.Exclamation); return; }
@@ -69,7 +69,7 @@ namespace GARLATIX
             }
             if (MainForm.MainForm1.SelectedMCU.MCUName == "HC32M413" || MainForm.MainForm1.SelectedMCU.MCUName == "HC32F431")
             {
-                UInt16 bs = 1, es = 2;
+                UInt16 bs = 0, es = 0;
                 try { bs = Convert.ToUInt16(textBox_BeginSec.Text, 10); es = Convert.ToUInt16(textBox_EndSec.Text, 10); } catch { }
                 // The else chain keeps the dialog open after a rejected range; 1 to 255 here, 1 to
                 // 511 for the M458 group.

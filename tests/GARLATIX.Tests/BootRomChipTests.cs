@@ -74,7 +74,7 @@ namespace GARLATIX.Tests
             byte[] a = Rig.Pattern(701, 1), b = Rig.Pattern(299, 2);
             string log = rig.Program(rig.Hex("image", Rig.Seg(0, a), Rig.Seg(0x2000, b)));
             Assert.Contains("校验成功", log);
-            Assert.Contains("连接时间", log);
+            Assert.Matches(@"连接时间\d+[.,]\d+秒", log);
             string back = Path.Combine(rig.Dir, "back.bin");
             log = rig.ReadBack(back);
             Assert.Contains("读取成功", log);
@@ -100,7 +100,7 @@ namespace GARLATIX.Tests
 
             log = Through<CheckSum>(rig.Form.button_CheckSum, d => rig.On(() =>
             {
-                Find(d, "TextBox_CheckSum").Text = "0,3,5-8," + pages;
+                Find(d, "TextBox_CheckSum").Text = "0,3,99999999999,5-8," + pages;
                 d.Button_CheckSum.PerformClick();
             }));
             Assert.Contains("第0页校验和：" + sum(0, 0), log);
@@ -135,12 +135,33 @@ namespace GARLATIX.Tests
                     Assert.Equal("FF", box(2).Text);
                     box(0).Text = "A5";
                     box(2).Text = "3C";
+                    box(3).Text = "";
                     ((Button)Find(d, "button_Exe")).PerformClick();
                 });
             });
             Assert.Contains("写OTP成功！", log);
             Assert.Equal(new byte[] { 0xA5, 0x12, 0x3C, 0xFF }, rig.Memory(otp, 4));
             Assert.Equal(0x00, rig.Chip.Peek(otp + 31));
+        }
+
+        [Fact]
+        public void OtpWriteThatFailsIsNotReportedAsWritten()
+        {
+            rig.Select("HC32F002x4xx");
+            string log = Through<OTPForm>(rig.Form.button_OTP, d =>
+            {
+                Rig.Wait(() => rig.On(() => Find(d, "textBox1F").Text) != "", 10000);
+                rig.On(() =>
+                {
+                    // the cable is pulled
+                    rig.Form.SerialPort_Communiction.Close();
+                    Find(d, "textBox00").Text = "A5";
+                    ((Button)Find(d, "button_Exe")).PerformClick();
+                });
+            });
+            Assert.Contains("WriteL022", log);
+            Assert.DoesNotContain("写OTP成功！", log);
+            Assert.Equal(0xFF, rig.Chip.Peek(0x00100C00));
         }
 
         [Fact]

@@ -95,18 +95,26 @@ namespace GARLATIX.Tests
             });
         }
 
-        [Fact]
-        public void PcropOnM458IsCreatedRefusedAtSector0AndDeleted()
+        /// <summary>
+        /// Refused: sector 0, and an empty end sector.
+        /// </summary>
+        [Theory]
+        [InlineData("HC32M458/HC32F436")]
+        [InlineData("HC32M413")]
+        public void PcropIsCreatedRefusedAtSector0OrWithoutEndAndDeleted(string mcu)
         {
-            rig.Select("HC32M458/HC32F436");
+            rig.Select(mcu);
             PCROP051 dialog = OpenPcrop();
-            Sectors(dialog, "0", "5");
-            Click(dialog, "button_PCROPCreate");
-            Form box = null;
-            Rig.Wait(() => (box = rig.On(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "数据格式错误！！！"))) != null, 10000);
-            rig.On(() => box.DialogResult = DialogResult.OK);
-            Rig.Wait(() => rig.On(() => !box.Visible), 10000);
-            Assert.False(rig.Chip.Options.ContainsKey("PCROP_EN"));
+            foreach (string[] refused in new[] { new[] { "0", "5" }, new[] { "1", "" } })
+            {
+                Sectors(dialog, refused[0], refused[1]);
+                Click(dialog, "button_PCROPCreate");
+                Form box = null;
+                Rig.Wait(() => (box = rig.On(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "数据格式错误！！！"))) != null, 10000);
+                rig.On(() => box.DialogResult = DialogResult.OK);
+                Rig.Wait(() => rig.On(() => !box.Visible), 10000);
+                Assert.False(rig.Chip.Options.ContainsKey("PCROP_EN"));
+            }
             Sectors(dialog, "3", "9");
             Click(dialog, "button_PCROPCreate");
             Rig.Wait(() => !rig.Form.Busy);
