@@ -152,12 +152,12 @@ namespace TargetFile_SegProcess
                         break;
                     }
                     // Matches the end-of-file record ":00000001FF", and is checked before the ':'
-                    // test.
-                    if (HexRecord.Substring(1, 8) == "00000001")
+                    // test. A blank line is skipped by that test.
+                    if (HexRecord.StartsWith(":00000001"))
                     {
                         break;
                     }
-                    if (HexRecord.Substring(0, 1) != ":")
+                    if (!HexRecord.StartsWith(":"))
                     {
                         continue;
                     }
@@ -344,7 +344,7 @@ namespace TargetFile_SegProcess
                 {
                     break;
                 }
-                if (HexRecord.Substring(0, 1) != "S")
+                if (!HexRecord.StartsWith("S"))
                 {
                     continue;
                 }
