@@ -132,8 +132,8 @@ namespace TargetFile_SegProcess
             if (filename.Substring(filename.LastIndexOf(".") + 1) == "hex")
             {
                 UInt32 flashAddr = 0;
-                UInt32 LinearBaseAddr = 0;
                 UInt32 SegBaseAddr = 0;
+                UInt32 LinearBaseAddr = 0;
                 UInt32 recordAddr = 0;
                 byte prevLen = 0;
                 byte curLen = 0;
@@ -162,23 +162,23 @@ namespace TargetFile_SegProcess
                         continue;
                     }
                     // Only the low digit of the record type is looked at. Type 02 puts its value
-                    // times 16 into LinearBaseAddr, type 04 its value shifted 16 into SegBaseAddr,
+                    // times 16 into SegBaseAddr, type 04 its value shifted 16 into LinearBaseAddr,
                     // and both are added to each data address. The payload skips the 9 header
                     // chars and the 2 checksum chars: ":020000040800F2" gives 0x0800 and a base of
                     // 0x08000000.
                     if (HexRecord.Substring(8, 1) == "2")
                     {
                         //拓展段基址记录，指示紧跟其后的数据段的内存地址的起始地址
-                        LinearBaseAddr = UInt32.Parse(HexRecord.Substring(9, HexRecord.Length - 11), number_style) << 4;
+                        SegBaseAddr = UInt32.Parse(HexRecord.Substring(9, HexRecord.Length - 11), number_style) << 4;
                     }
                     else if (HexRecord.Substring(8, 1) == "4")
                     {
-                        SegBaseAddr = UInt32.Parse(HexRecord.Substring(9, HexRecord.Length - 11), number_style) << 16;
+                        LinearBaseAddr = UInt32.Parse(HexRecord.Substring(9, HexRecord.Length - 11), number_style) << 16;
                     }
                     else if (HexRecord.Substring(8, 1) == "0" || HexRecord.Substring(8, 1) == "1")
                     {
                         recordAddr = UInt32.Parse(HexRecord.Substring(3, 4), number_style);
-                        recordAddr = recordAddr + LinearBaseAddr + SegBaseAddr;
+                        recordAddr = recordAddr + SegBaseAddr + LinearBaseAddr;
                         // A new segment opens for the first data record or any record that does
                         // not follow straight on from the previous one.
                         if (nItem == 0 || !(flashAddr + prevLen == recordAddr))
@@ -348,8 +348,8 @@ namespace TargetFile_SegProcess
                 {
                     continue;
                 }
-                UInt32 verify = UInt32.Parse(HexRecord.Substring(1, 1), number_style);
-                if ((addrlen = srec_get_charaddrlen(verify)) < 0)
+                UInt32 recordType = UInt32.Parse(HexRecord.Substring(1, 1), number_style);
+                if ((addrlen = srec_get_charaddrlen(recordType)) < 0)
                 {
                     continue;
                 }
