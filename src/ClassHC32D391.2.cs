@@ -124,9 +124,9 @@ namespace GARLATIX
             if (MainForm.MainForm1.EncryptProcess("M010") != 0) return;
             MainForm.MainForm1.ProgressBarvalue = 100;
             // Seconds with two decimals. For example, 8.5 gives Substring(0, 4), which is "8.50".
-            String DateStr = ((DateTime.Now - start).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
-            int index = DateStr.IndexOf(".");
-            MainForm.MainForm1.LogInfo("连接时间" + DateStr.Substring(0, (index + 3)) + "秒。");
+            String ElapsedSeconds = ((DateTime.Now - start).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
+            int index = ElapsedSeconds.IndexOf(".");
+            MainForm.MainForm1.LogInfo("连接时间" + ElapsedSeconds.Substring(0, (index + 3)) + "秒。");
             MainForm.MainForm1.ConnectFinish();
         }
     }

@@ -139,9 +139,9 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 100;
             // Elapsed seconds, cut to two decimals. For example, 12.3456 gives index 2, so
             // Substring(0, 5) yields "12.34".
-            String DateStr = ((DateTime.Now-start).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
-            int index = DateStr.IndexOf(".");
-            MainForm.MainForm1.LogInfo("连接时间" + DateStr.Substring(0, (index + 3)) + "秒。");
+            String ElapsedSeconds = ((DateTime.Now-start).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
+            int index = ElapsedSeconds.IndexOf(".");
+            MainForm.MainForm1.LogInfo("连接时间" + ElapsedSeconds.Substring(0, (index + 3)) + "秒。");
             MainForm.MainForm1.ConnectFinish();
         }
     }

@@ -130,9 +130,9 @@ namespace GARLATIX
             if (MainForm.MainForm1.EncryptProcess("M012") != 0) return;
             MainForm.MainForm1.ProgressBarvalue = 100;
             // Seconds with two decimals. For example, 20.125 gives index 2 and the result "20.12".
-            String DateStr = ((DateTime.Now - start).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
-            int index = DateStr.IndexOf(".");
-            MainForm.MainForm1.LogInfo("连接时间" + DateStr.Substring(0, (index + 3)) + "秒。");
+            String ElapsedSeconds = ((DateTime.Now - start).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
+            int index = ElapsedSeconds.IndexOf(".");
+            MainForm.MainForm1.LogInfo("连接时间" + ElapsedSeconds.Substring(0, (index + 3)) + "秒。");
             MainForm.MainForm1.ConnectFinish();
         }
     }

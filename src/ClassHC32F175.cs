@@ -226,11 +226,11 @@ namespace GARLATIX {
             if (MainForm1.PcropProcessM051() != 0)
                 return;
             MainForm1.ProgressBarvalue = 100;
-            // Elapsed seconds are cut to at most two decimals. For "12.3456", endindex is 2, so 5
+            // Elapsed seconds are cut to at most two decimals. For "12.3456", dotIndex is 2, so 5
             // characters are kept, giving "12.34".
             string strtime = ((DateTime.Now - starttime).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
-            int endindex = strtime.IndexOf(".");
-            MainForm1.LogInfo("连接时间" + strtime.Substring(0, Math.Min(endindex + 3, strtime.Length)) + "秒。");
+            int dotIndex = strtime.IndexOf(".");
+            MainForm1.LogInfo("连接时间" + strtime.Substring(0, Math.Min(dotIndex + 3, strtime.Length)) + "秒。");
             MainForm1.ConnectFinish();
         }
 

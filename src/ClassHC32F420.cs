@@ -168,7 +168,7 @@ namespace GARLATIX
             // Cleared so a lock flag from an earlier session does not carry over.
             MainForm.MainForm1.Encrypted = false;
             // Timing starts before the handshake.
-            DateTime ESP = DateTime.Now;
+            DateTime StartTime = DateTime.Now;
 
             //1.发送一串数据0x0A0AFF80,使得MCU本身串口波特率校准
             //2.通知MCU进入下载模式
@@ -244,14 +244,14 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 100;
 
             // 获取响应结束的时间
-            double HaoShi = (DateTime.Now - ESP).TotalMilliseconds;
+            double HaoShi = (DateTime.Now - StartTime).TotalMilliseconds;
             // Elapsed seconds as text: 4375 ms gives "4.375".
             string HaoShiStr = (HaoShi / 1000).ToString();
-            int dd = HaoShiStr.IndexOf(".");
+            int dotIndex = HaoShiStr.IndexOf(".");
             // At most two decimals: the dot is at 1, so len = min(4, 5) = 4 and "4.37" is logged.
             // Text with no dot, including text using a comma from the current culture, is logged
             // whole.
-            int len = dd < 0 ? HaoShiStr.Length : Math.Min(dd + 3, HaoShiStr.Length);
+            int len = dotIndex < 0 ? HaoShiStr.Length : Math.Min(dotIndex + 3, HaoShiStr.Length);
             // Only fully successful runs log a time.
             MainForm.MainForm1.LogInfo("连接时间" + HaoShiStr.Substring(0, len) + "秒。");
             // Ends the session after the log line.

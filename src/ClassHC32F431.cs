@@ -164,7 +164,7 @@ namespace GARLATIX
             // Resets the lock flag at the start of programming.
             MainForm.MainForm1.Encrypted = false;
             // Start time for the final log line, measured from before the handshake.
-            DateTime ESP = DateTime.Now;
+            DateTime StartTime = DateTime.Now;
 
             //会同步波特率，同时检测处于哪一阶段，如果不是初始态，会通过几次复位让芯片(目标code)进入初始态，再进行同步波特率，然后Flash代码并运行、设置波特率、同步波特率
             //1.同步波特率
@@ -232,14 +232,14 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 100;
 
             // 获取响应结束的时间
-            double HaoShi = (DateTime.Now - ESP).TotalMilliseconds;
+            double HaoShi = (DateTime.Now - StartTime).TotalMilliseconds;
             // Seconds as text: 15030 ms gives "15.03".
             string HaoShiStr = (HaoShi / 1000).ToString();
-            int dd = HaoShiStr.IndexOf(".");
+            int dotIndex = HaoShiStr.IndexOf(".");
             // Two-decimal cut: the dot is at 2, so len = min(5, 5) = 5 and "15.03" stays as is.
             // Text with no dot is logged whole, including a comma separator produced by the
             // current culture.
-            int len = dd < 0 ? HaoShiStr.Length : Math.Min(dd + 3, HaoShiStr.Length);
+            int len = dotIndex < 0 ? HaoShiStr.Length : Math.Min(dotIndex + 3, HaoShiStr.Length);
             // Logged only when every earlier step returned 0.
             MainForm.MainForm1.LogInfo("连接时间" + HaoShiStr.Substring(0, len) + "秒。");
             // Final call, made after the timing is logged.

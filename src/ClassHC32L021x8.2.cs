@@ -172,10 +172,10 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 100;
 
             //计算时间
-            TimeSpan TimeOut = DateTime.Now - Time_Start;
+            TimeSpan Elapsed = DateTime.Now - Time_Start;
             // Elapsed time in seconds, with at most two digits kept after the point, e.g. 12.3456
             // s is logged as 12.34.
-            double Time = TimeOut.TotalMilliseconds / 1000.0;
+            double Time = Elapsed.TotalMilliseconds / 1000.0;
             string Time_Str = Time.ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int index = Time_Str.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + Time_Str.Substring(0, index + 3) + "秒。");

@@ -129,9 +129,9 @@ namespace GARLATIX
 	       if (MainForm.MainForm1.EncryptProcess() != 0) return;
 	       MainForm.MainForm1.ProgressBarvalue = 100;
 	       // Elapsed seconds, logged with two decimals, for example 5.4321 becomes "5.43".
-	       String NewContent1 = ((System.DateTime.Now - Start).TotalMilliseconds / 1000d).ToString("F6", System.Globalization.CultureInfo.InvariantCulture); //计算用时时间
-	       int DotIndex = NewContent1.IndexOf(".");
-	       MainForm.MainForm1.LogInfo("连接时间" + NewContent1.Substring(0, DotIndex + 3) + "秒。");
+	       String ElapsedSeconds = ((System.DateTime.Now - Start).TotalMilliseconds / 1000d).ToString("F6", System.Globalization.CultureInfo.InvariantCulture); //计算用时时间
+	       int DotIndex = ElapsedSeconds.IndexOf(".");
+	       MainForm.MainForm1.LogInfo("连接时间" + ElapsedSeconds.Substring(0, DotIndex + 3) + "秒。");
 	       MainForm.MainForm1.ConnectFinish();
 	    }
 	}

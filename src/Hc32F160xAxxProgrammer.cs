@@ -123,9 +123,9 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 100;
             // Seconds with two decimals. For example, 5.678 gives Substring(0, 4), which is
             // "5.67".
-            String DateStr = ((DateTime.Now - start).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
-            int index = DateStr.IndexOf(".");
-            MainForm.MainForm1.LogInfo("连接时间" + DateStr.Substring(0, (index + 3)) + "秒。");
+            String ElapsedSeconds = ((DateTime.Now - start).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
+            int index = ElapsedSeconds.IndexOf(".");
+            MainForm.MainForm1.LogInfo("连接时间" + ElapsedSeconds.Substring(0, (index + 3)) + "秒。");
             MainForm.MainForm1.ConnectFinish();
         }
     }

@@ -127,11 +127,11 @@ namespace GARLATIX {
             if (MainForm1.EncryptProcess("M039") != 0)
                 return;
             MainForm1.ProgressBarvalue = 100;
-            // Elapsed seconds are cut to at most two decimals. For "3.14159", endindex is 1, so 4
+            // Elapsed seconds are cut to at most two decimals. For "3.14159", dotIndex is 1, so 4
             // characters are kept, giving "3.14".
             string strtime = ((DateTime.Now - starttime).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
-            int endindex = strtime.IndexOf(".");
-            MainForm1.LogInfo("连接时间" + strtime.Substring(0, Math.Min(endindex + 3, strtime.Length)) + "秒。");
+            int dotIndex = strtime.IndexOf(".");
+            MainForm1.LogInfo("连接时间" + strtime.Substring(0, Math.Min(dotIndex + 3, strtime.Length)) + "秒。");
             MainForm1.ConnectFinish();
         }
     }

@@ -163,7 +163,7 @@ namespace GARLATIX
             MainForm.MainForm1.Encrypted = false;
             // Start time for the elapsed-time log; the measured span covers the handshake as well
             // as the programming.
-            DateTime ESP = DateTime.Now;
+            DateTime StartTime = DateTime.Now;
 
             //会同步波特率，同时检测处于哪一阶段，如果不是初始态，会通过几次复位让芯片(目标code)进入初始态，再进行同步波特率，然后Flash代码并运行、设置波特率、同步波特率
             //1.同步波特率
@@ -235,15 +235,15 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 100;
 
             // 获取响应结束的时间
-            double HaoShi = (DateTime.Now - ESP).TotalMilliseconds;
+            double HaoShi = (DateTime.Now - StartTime).TotalMilliseconds;
             // Elapsed milliseconds become seconds as text: 12345.678 ms gives "12.345678".
             string HaoShiStr = (HaoShi / 1000).ToString();
-            int dd = HaoShiStr.IndexOf(".");
+            int dotIndex = HaoShiStr.IndexOf(".");
             // The text is cut to two digits after the point. For "12.345678" the dot is at 2, so
             // len = min(5, 9) = 5 and the log shows "12.34". "12" has no dot and is kept whole.
             // double.ToString follows the current culture, so where the decimal separator is a
             // comma no dot is found and the full text is logged.
-            int len = dd < 0 ? HaoShiStr.Length : Math.Min(dd + 3, HaoShiStr.Length);
+            int len = dotIndex < 0 ? HaoShiStr.Length : Math.Min(dotIndex + 3, HaoShiStr.Length);
             // Logged only on full success, because every failing step returns before this point.
             MainForm.MainForm1.LogInfo("连接时间" + HaoShiStr.Substring(0, len) + "秒。");
             // ConnectFinish comes last, after the timing line is in the log.

@@ -156,7 +156,7 @@ namespace GARLATIX
             // Reset so this run does not start with a lock flag left over from a previous session.
             MainForm.MainForm1.Encrypted = false;
             // The timing starts before the handshake, so the logged time includes it.
-            DateTime ESP = DateTime.Now;
+            DateTime StartTime = DateTime.Now;
 
             //会同步波特率，同时检测处于哪一阶段，如果不是初始态，会通过几次复位让芯片(目标code)进入初始态，再进行同步波特率，然后Flash代码并运行、设置波特率、同步波特率
             //1.同步波特率
@@ -225,14 +225,14 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 100;
 
             // 获取响应结束的时间
-            double HaoShi = (DateTime.Now - ESP).TotalMilliseconds;
+            double HaoShi = (DateTime.Now - StartTime).TotalMilliseconds;
             // Seconds as text, e.g. 8200 ms becomes "8.2".
             string HaoShiStr = (HaoShi / 1000).ToString();
-            int dd = HaoShiStr.IndexOf(".");
+            int dotIndex = HaoShiStr.IndexOf(".");
             // Keeps at most two decimals. For "8.2" the dot is at 1, so len = min(4, 3) = 3 and
             // "8.2" is kept whole. The dot is searched literally, and double.ToString uses the
             // current culture, so a comma separator leaves the text untrimmed.
-            int len = dd < 0 ? HaoShiStr.Length : Math.Min(dd + 3, HaoShiStr.Length);
+            int len = dotIndex < 0 ? HaoShiStr.Length : Math.Min(dotIndex + 3, HaoShiStr.Length);
             // Only a run with every step passing reaches the log line.
             MainForm.MainForm1.LogInfo("连接时间" + HaoShiStr.Substring(0, len) + "秒。");
             // Called after the elapsed time is logged.

@@ -154,7 +154,7 @@ namespace GARLATIX
             // Clears the lock flag before programming starts.
             MainForm.MainForm1.Encrypted = false;
             // The elapsed time is measured from here, before the handshake.
-            DateTime ESP = DateTime.Now;
+            DateTime StartTime = DateTime.Now;
 
             //会同步波特率，同时检测处于哪一阶段，如果不是初始态，会通过几次复位让芯片(目标code)进入初始态，再进行同步波特率，然后Flash代码并运行、设置波特率、同步波特率
             //1.同步波特率
@@ -221,13 +221,13 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 100;
 
             // 获取响应结束的时间
-            double HaoShi = (DateTime.Now - ESP).TotalMilliseconds;
+            double HaoShi = (DateTime.Now - StartTime).TotalMilliseconds;
             // Seconds as text: 9876 ms gives "9.876".
             string HaoShiStr = (HaoShi / 1000).ToString();
-            int dd = HaoShiStr.IndexOf(".");
+            int dotIndex = HaoShiStr.IndexOf(".");
             // The dot is at 1, so len = min(4, 5) = 4 and "9.87" is logged. Text with no dot,
             // including a comma-separated number from the current culture, is logged whole.
-            int len = dd < 0 ? HaoShiStr.Length : Math.Min(dd + 3, HaoShiStr.Length);
+            int len = dotIndex < 0 ? HaoShiStr.Length : Math.Min(dotIndex + 3, HaoShiStr.Length);
             // Only runs that pass every step reach this log line.
             MainForm.MainForm1.LogInfo("连接时间" + HaoShiStr.Substring(0, len) + "秒。");
             // Called last, after the time is logged.

@@ -154,7 +154,7 @@ namespace GARLATIX
             // The lock flag is reset before programming.
             MainForm.MainForm1.Encrypted = false;
             // The timer includes the handshake.
-            DateTime ESP = DateTime.Now;
+            DateTime StartTime = DateTime.Now;
 
             //会同步波特率，同时检测处于哪一阶段，如果不是初始态，会通过几次复位让芯片(目标code)进入初始态，再进行同步波特率，然后Flash代码并运行、设置波特率、同步波特率
             //1.同步波特率
@@ -222,14 +222,14 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 100;
 
             // 获取响应结束的时间
-            double HaoShi = (DateTime.Now - ESP).TotalMilliseconds;
+            double HaoShi = (DateTime.Now - StartTime).TotalMilliseconds;
             // Seconds as text: 30500 ms gives "30.5".
             string HaoShiStr = (HaoShi / 1000).ToString();
-            int dd = HaoShiStr.IndexOf(".");
+            int dotIndex = HaoShiStr.IndexOf(".");
             // The dot is at 2, so len = min(5, 4) = 4 and "30.5" is kept whole. A longer fraction
             // is cut to two digits. With no dot, as with a comma decimal separator from the
             // current culture, the full text is used.
-            int len = dd < 0 ? HaoShiStr.Length : Math.Min(dd + 3, HaoShiStr.Length);
+            int len = dotIndex < 0 ? HaoShiStr.Length : Math.Min(dotIndex + 3, HaoShiStr.Length);
             // Logged only after every step returns 0.
             MainForm.MainForm1.LogInfo("连接时间" + HaoShiStr.Substring(0, len) + "秒。");
             // Ends the session once the time is logged.

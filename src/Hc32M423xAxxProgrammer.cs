@@ -135,10 +135,10 @@ namespace GARLATIX
             if (MainForm.MainForm1.EncryptProcess("M017") != 0) return;
             MainForm.MainForm1.ProgressBarvalue = 100;
             // Elapsed seconds as text with six decimals, for example 12.345600.
-            String NewContent1 = ((System.DateTime.Now - Start).TotalMilliseconds / 1000d).ToString("F6", System.Globalization.CultureInfo.InvariantCulture); //计算用时时间
-            int DotIndex = NewContent1.IndexOf(".");
+            String ElapsedSeconds = ((System.DateTime.Now - Start).TotalMilliseconds / 1000d).ToString("F6", System.Globalization.CultureInfo.InvariantCulture); //计算用时时间
+            int DotIndex = ElapsedSeconds.IndexOf(".");
             // Keeps two digits after the dot, so "12.345600" is logged as "12.34".
-            MainForm.MainForm1.LogInfo("连接时间" + NewContent1.Substring(0, DotIndex + 3) + "秒。");
+            MainForm.MainForm1.LogInfo("连接时间" + ElapsedSeconds.Substring(0, DotIndex + 3) + "秒。");
             MainForm.MainForm1.ConnectFinish();
         }
     }

@@ -168,9 +168,9 @@ namespace GARLATIX
 	        }
 	        MainForm.MainForm1.ProgressBarvalue = 100;
 	        // Elapsed seconds, logged with two decimals, for example 7.5031 becomes "7.50".
-	        String NewContent1 = ((System.DateTime.Now - Start).TotalMilliseconds / 1000d).ToString("F6", System.Globalization.CultureInfo.InvariantCulture); //计算用时时间
-	        int DotIndex = NewContent1.IndexOf(".");
-	        MainForm.MainForm1.LogInfo("连接时间" + NewContent1.Substring(0, DotIndex + 3) + "秒。");
+	        String ElapsedSeconds = ((System.DateTime.Now - Start).TotalMilliseconds / 1000d).ToString("F6", System.Globalization.CultureInfo.InvariantCulture); //计算用时时间
+	        int DotIndex = ElapsedSeconds.IndexOf(".");
+	        MainForm.MainForm1.LogInfo("连接时间" + ElapsedSeconds.Substring(0, DotIndex + 3) + "秒。");
 	        MainForm.MainForm1.ConnectFinish();
 	    }
 	}
