@@ -156,7 +156,7 @@ namespace GARLATIX
             // The flag is 8 bytes: four fixed characters, then the low byte and then the high byte
             // of DisorderEx, padded with 0xff. Bits above the lower 16 of DisorderEx are dropped.
             // The address is the 4 bytes of BitConverter, in the machine's byte order.
-            if (MainForm1.WriteDisorderProcess(BitConverter.GetBytes(1048), disorderData) != Error.E_SUCCESS) return;
+            if (MainForm1.WriteDisorderProcess(BitConverter.GetBytes(0x418), disorderData) != Error.E_SUCCESS) return;
             MainForm1.ProgressBarvalue = 23;
 
             //清校验和

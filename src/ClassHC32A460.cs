@@ -105,10 +105,10 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 22;
             // Bytes 4 and 5 hold DisorderEx low byte first; for DisorderEx 0x1234 they are 0x34
             // then 0x12. Bits above 16 are dropped.
-            byte[] DisorderEX = new byte[] { 0x63, 0x78, 0x77, 0x40, (byte)(MainForm.MainForm1.DisorderEx & 0xff), (byte)((MainForm.MainForm1.DisorderEx >> 8) & 0xff), 0xFF, 0xFF };
-            // BitConverter.GetBytes(1048) yields four bytes in machine order; 1048 is 0x418, so on
-            // little-endian Windows they are 18 04 00 00.
-            if (MainForm.MainForm1.WriteDisorderProcess(BitConverter.GetBytes(1048), DisorderEX) != 0) return;
+            byte[] DisorderBytes = new byte[] { 0x63, 0x78, 0x77, 0x40, (byte)(MainForm.MainForm1.DisorderEx & 0xff), (byte)((MainForm.MainForm1.DisorderEx >> 8) & 0xff), 0xFF, 0xFF };
+            // BitConverter.GetBytes(0x418) yields four bytes in machine order, so on little-endian
+            // Windows they are 18 04 00 00.
+            if (MainForm.MainForm1.WriteDisorderProcess(BitConverter.GetBytes(0x418), DisorderBytes) != 0) return;
             MainForm.MainForm1.ProgressBarvalue = 23;
             // Runs after the record write and before AutoNumWrite, so the serial number and image
             // are written after the checksum has been cleared.

@@ -105,10 +105,10 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 22;
             // An 8-byte record. Bytes 4 and 5 carry DisorderEx, low byte first, truncated to 16
             // bits, and the record ends in 0xFF 0xFF.
-            byte[] SdkExVariant = new byte[] { 0x63, 0x78, 0x77, 0x40, (byte)MainForm.MainForm1.DisorderEx, (byte)(MainForm.MainForm1.DisorderEx >> 8), 0xFF, 0xFF };
+            byte[] DisorderBytes = new byte[] { 0x63, 0x78, 0x77, 0x40, (byte)MainForm.MainForm1.DisorderEx, (byte)(MainForm.MainForm1.DisorderEx >> 8), 0xFF, 0xFF };
             // The target address 0x418 becomes 4 bytes through BitConverter, low byte first on
             // little-endian Windows.
-            if (MainForm.MainForm1.WriteDisorderProcess(BitConverter.GetBytes(0x418), SdkExVariant) != 0) return;
+            if (MainForm.MainForm1.WriteDisorderProcess(BitConverter.GetBytes(0x418), DisorderBytes) != 0) return;
             MainForm.MainForm1.ProgressBarvalue = 23;
             // Runs after the disorder record and before AutoNumWrite and WriteProcess.
             if (MainForm.MainForm1.ClearCheckSumProcess() != 0) return;

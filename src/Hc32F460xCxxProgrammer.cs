@@ -269,11 +269,11 @@ namespace GARLATIX
             // 0x12, 0xFF, 0xFF; the byte cast keeps only bits 8 to 15 after the shift. The address
             // 0x418 is an int, so BitConverter gives four bytes in host order, 18 04 00 00 on
             // little-endian machines.
-            byte[] buffer1 = { (byte)'c', (byte)'x', (byte)'w', (byte)'@', (byte)(MainForm.MainForm1.DisorderEx & 0xff), (byte)(MainForm.MainForm1.DisorderEx >> 8), 0xff, 0xff };
+            byte[] disorderData = { (byte)'c', (byte)'x', (byte)'w', (byte)'@', (byte)(MainForm.MainForm1.DisorderEx & 0xff), (byte)(MainForm.MainForm1.DisorderEx >> 8), 0xff, 0xff };
 
             //乱序矩阵//
             //Disorder matrix//
-            if (MainForm.MainForm1.WriteDisorderProcess(BitConverter.GetBytes(0x418), buffer1) != 0)//地址是0x418
+            if (MainForm.MainForm1.WriteDisorderProcess(BitConverter.GetBytes(0x418), disorderData) != 0)//地址是0x418
                 return;
 
             //初始化进度条//

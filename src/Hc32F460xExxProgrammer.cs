@@ -267,11 +267,11 @@ namespace GARLATIX
             // 0xFF, 0xFF. The 0x418 address is serialised by BitConverter as a four-byte int in
             // host order. Only the HC32F460 programmers write this record and then run
             // ClearCheckSumProcess.
-            byte[] buffer1 = { (byte)'c', (byte)'x', (byte)'w', (byte)'@', (byte)(MainForm.MainForm1.DisorderEx & 0xff), (byte)(MainForm.MainForm1.DisorderEx >> 8), 0xff, 0xff };
+            byte[] disorderData = { (byte)'c', (byte)'x', (byte)'w', (byte)'@', (byte)(MainForm.MainForm1.DisorderEx & 0xff), (byte)(MainForm.MainForm1.DisorderEx >> 8), 0xff, 0xff };
 
             //乱序矩阵//
             //Disorder matrix//
-            if (MainForm.MainForm1.WriteDisorderProcess(BitConverter.GetBytes(0x418), buffer1) != 0)//地址是0x418
+            if (MainForm.MainForm1.WriteDisorderProcess(BitConverter.GetBytes(0x418), disorderData) != 0)//地址是0x418
                 return;
 
             //初始化进度条//
