@@ -106,10 +106,10 @@ namespace GARLATIX
 
 
             // 读取地址0x0000_1B40的值
-            byte[] ReadRamcode = { 0x40, 0x1B, 0x00, 0x00 };
+            byte[] ReadAddr = { 0x40, 0x1B, 0x00, 0x00 };
             // Any nonzero return leaves the thread right away, so the steps below and
             // ConnectFinish are skipped.
-            if (MainForm.MainForm1.ReadData(ReadRamcode, 12) != 0) return;
+            if (MainForm.MainForm1.ReadData(ReadAddr, 12) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
 
             //设置基地址为0
@@ -154,8 +154,8 @@ namespace GARLATIX
 
 
             // 读取地址0x0000_1B40的值
-            byte[] ReadRamcode = { 0x40, 0x1B, 0x00, 0x00 };
-            if (MainForm.MainForm1.ReadData(ReadRamcode, 12) != 0) return;
+            byte[] ReadAddr = { 0x40, 0x1B, 0x00, 0x00 };
+            if (MainForm.MainForm1.ReadData(ReadAddr, 12) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
 
             //设置基地址为0

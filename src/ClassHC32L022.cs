@@ -89,8 +89,8 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue++;
 
             // The two command bytes and the length 12 are passed unchanged to ReadData.
-            byte[] ReadData = new byte[2] { 0x90, 0x0D };
-            if (MainForm.MainForm1.ReadData(ReadData, 12) != 0) return;   //读取芯片型号
+            byte[] ReadAddr = new byte[2] { 0x90, 0x0D };
+            if (MainForm.MainForm1.ReadData(ReadAddr, 12) != 0) return;   //读取芯片型号
             MainForm.MainForm1.ProgressBarvalue++;
             // The base address is set back to zero before the read-back, so addresses after this
             // point refer to flash.
@@ -116,8 +116,8 @@ namespace GARLATIX
             byte[] SetBaseData = new byte[4] { 0x00, 0x00, 0x10, 0x00 };
             if (MainForm.MainForm1.SetBaseAddr(SetBaseData) != 0) return;  //设置基地址为BootLoader
             MainForm.MainForm1.ProgressBarvalue++;
-            byte[] ReadData = new byte[2] { 0x90, 0x0D };
-            if (MainForm.MainForm1.ReadData(ReadData,12)!=0 ) return;   //读取芯片型号
+            byte[] ReadAddr = new byte[2] { 0x90, 0x0D };
+            if (MainForm.MainForm1.ReadData(ReadAddr,12)!=0 ) return;   //读取芯片型号
             MainForm.MainForm1.ProgressBarvalue++;
             // Read-out protection is handled while the base address still points at the
             // bootloader, before the switch to zero.

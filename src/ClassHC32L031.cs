@@ -243,8 +243,8 @@ namespace GARLATIX
                 MainForm.MainForm1.SerialPort_Communiction.BaudRate = MainForm.MainForm1.BaudRate;
                 // A fixed 4-byte request read with length 16 right after the speed change; a
                 // failure stops the job before UploadReadProcess.
-                byte[] ReadBuffer = { 0x40, 0x07, 0x10, 0 };
-                if (MainForm.MainForm1.ReadData(ReadBuffer, 16) !=  FUNCTION_OK) return;
+                byte[] ReadAddr = { 0x40, 0x07, 0x10, 0 };
+                if (MainForm.MainForm1.ReadData(ReadAddr, 16) !=  FUNCTION_OK) return;
                 // Sets the bar to 10 after the four single-step increments (0 to 4) of the setup
                 // stage.
                 MainForm.MainForm1.ProgressBarvalue = 10;
@@ -263,8 +263,8 @@ namespace GARLATIX
                 if (MainForm.MainForm1.PPSL050S() != FUNCTION_OK) return;
                 MainForm.MainForm1.ProgressBarvalue++;
                 MainForm.MainForm1.SerialPort_Communiction.BaudRate = MainForm.MainForm1.BaudRate;
-                byte[] ReadBuffer = { 0x40, 0x07, 0x10, 0 };
-                if (MainForm.MainForm1.ReadDataS(ReadBuffer, 16) !=  FUNCTION_OK) return;
+                byte[] ReadAddr = { 0x40, 0x07, 0x10, 0 };
+                if (MainForm.MainForm1.ReadDataS(ReadAddr, 16) !=  FUNCTION_OK) return;
                 MainForm.MainForm1.ProgressBarvalue = 10;
                 if (MainForm.MainForm1.UploadReadProcessS() !=  FUNCTION_OK) return;
                 MainForm.MainForm1.ConnectFinish();
@@ -315,8 +315,8 @@ namespace GARLATIX
                 MainForm.MainForm1.ProgressBarvalue++;
                 // As in UploadThread, the chosen BaudRate is applied only after PPSL050 succeeds.
                 MainForm.MainForm1.SerialPort_Communiction.BaudRate = MainForm.MainForm1.BaudRate;
-                byte[] ReadBuffer = { 0x40, 0x07, 0x10, 0 };
-                if (MainForm.MainForm1.ReadData(ReadBuffer, 16) != FUNCTION_OK) return;
+                byte[] ReadAddr = { 0x40, 0x07, 0x10, 0 };
+                if (MainForm.MainForm1.ReadData(ReadAddr, 16) != FUNCTION_OK) return;
                 MainForm.MainForm1.ProgressBarvalue = 10;
                 // Fixed progress marks 10, 20, 23, 25, 70, 75 and 90 follow each stage whatever
                 // its length.
@@ -360,8 +360,8 @@ namespace GARLATIX
                 if (MainForm.MainForm1.PPSL050S() != FUNCTION_OK) return;
                 MainForm.MainForm1.ProgressBarvalue++;
                 MainForm.MainForm1.SerialPort_Communiction.BaudRate = MainForm.MainForm1.BaudRate;
-                byte[] ReadBuffer = { 0x40, 0x07, 0x10, 0 };
-                if (MainForm.MainForm1.ReadDataS(ReadBuffer, 16) != FUNCTION_OK) return;
+                byte[] ReadAddr = { 0x40, 0x07, 0x10, 0 };
+                if (MainForm.MainForm1.ReadDataS(ReadAddr, 16) != FUNCTION_OK) return;
                 MainForm.MainForm1.ProgressBarvalue = 10;
                 if (MainForm.MainForm1.EraseProcessL022S() != FUNCTION_OK) return;
                 MainForm.MainForm1.ProgressBarvalue = 20;

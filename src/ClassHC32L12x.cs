@@ -121,8 +121,8 @@ MCU.RSTB          <--->    串口模块.RTS/DTR
                 // start of flash.
                 if (MainForm.MainForm1.SetBaseAddr(BaseAddr) != 0) return;
                 //读取信息
-                byte[] readbuffer = new byte[] { 0x40, 0x1b, 0x00, 0x00 };
-                if (MainForm.MainForm1.ReadData(readbuffer, 12) != 0) return;
+                byte[] readAddr = new byte[] { 0x40, 0x1b, 0x00, 0x00 };
+                if (MainForm.MainForm1.ReadData(readAddr, 12) != 0) return;
                 //读取地址复位
                 byte[] BaseAddrInit = new byte[4];
                 if (MainForm.MainForm1.SetBaseAddr(BaseAddrInit) != 0) return;
@@ -204,8 +204,8 @@ MCU.RSTB          <--->    串口模块.RTS/DTR
                 byte[] BaseAddr = new byte[] { 0x00, 0x00, 0x10, 0x00 };
                 if (MainForm.MainForm1.SetBaseAddrS(BaseAddr) != 0) return;
                 //读取信息
-                byte[] readbuffer = new byte[] { 0x40, 0x1b, 0x00, 0x00 };
-                if (MainForm.MainForm1.ReadDataS(readbuffer, 12) != 0) return;
+                byte[] readAddr = new byte[] { 0x40, 0x1b, 0x00, 0x00 };
+                if (MainForm.MainForm1.ReadDataS(readAddr, 12) != 0) return;
 
                 //读取地址复位
                 byte[] BaseAddrInit = new byte[4];
@@ -291,8 +291,8 @@ MCU.RSTB          <--->    串口模块.RTS/DTR
                 if (MainForm.MainForm1.SetBaseAddr(BaseAddr) != 0) return;
                 MainForm.MainForm1.ProgressBarvalue++;
                 //读取信息
-                byte[] readbuffer = new byte[] { 0x40, 0x1b, 0x00, 0x00 };
-                if (MainForm.MainForm1.ReadData(readbuffer, 12) != 0) return;
+                byte[] readAddr = new byte[] { 0x40, 0x1b, 0x00, 0x00 };
+                if (MainForm.MainForm1.ReadData(readAddr, 12) != 0) return;
                 MainForm.MainForm1.ProgressBarvalue++;
                 //读取地址复位
                 byte[] BaseAddrInit = new byte[4];
@@ -320,8 +320,8 @@ MCU.RSTB          <--->    串口模块.RTS/DTR
                 if (MainForm.MainForm1.SetBaseAddrS(BaseAddr) != 0) return;
                 MainForm.MainForm1.ProgressBarvalue++;
                 //读取信息
-                byte[] readbuffer = new byte[] { 0x40, 0x1b, 0x00, 0x00 };
-                if (MainForm.MainForm1.ReadDataS(readbuffer, 12) != 0) return;
+                byte[] readAddr = new byte[] { 0x40, 0x1b, 0x00, 0x00 };
+                if (MainForm.MainForm1.ReadDataS(readAddr, 12) != 0) return;
                 MainForm.MainForm1.ProgressBarvalue++;
 
                 //读取地址复位
@@ -373,8 +373,8 @@ MCU.RSTB          <--->    串口模块.RTS/DTR
                 if (MainForm.MainForm1.SetBaseAddr(BaseAddr) != 0) return;
                 MainForm.MainForm1.ProgressBarvalue++;
                 //读取信息
-                byte[] readbuffer = new byte[] { 0x40, 0x1b, 0x00, 0x00 };
-                if (MainForm.MainForm1.ReadData(readbuffer, 12) != 0) return;
+                byte[] readAddr = new byte[] { 0x40, 0x1b, 0x00, 0x00 };
+                if (MainForm.MainForm1.ReadData(readAddr, 12) != 0) return;
                 MainForm.MainForm1.ProgressBarvalue++;
 
                 //读取OP状态并提供用户选择
@@ -438,8 +438,8 @@ MCU.RSTB          <--->    串口模块.RTS/DTR
                 if (MainForm.MainForm1.SetBaseAddrS(BaseAddr) != 0) return;
                 MainForm.MainForm1.ProgressBarvalue++;
                 //读取信息
-                byte[] readbuffer = new byte[] { 0x40, 0x1b, 0x00, 0x00 };
-                if (MainForm.MainForm1.ReadDataS(readbuffer, 12) != 0) return;
+                byte[] readAddr = new byte[] { 0x40, 0x1b, 0x00, 0x00 };
+                if (MainForm.MainForm1.ReadDataS(readAddr, 12) != 0) return;
                 MainForm.MainForm1.ProgressBarvalue++;
                 //读取OP状态并提供用户选择
                 if (MainForm.MainForm1.ReadOutProtectionL022S() != 0)

@@ -223,11 +223,11 @@ namespace GARLATIX {
             MainForm.MainForm1.SerialPort_Communiction.BaudRate = (int)MainForm.MainForm1.BaudRate;
 
             byte[] toAddr = { 0x00, 0x00, 0x10, 0x00 };
-            // The base address is set to this value only for the 12-byte read at CMD4Addr. It is
+            // The base address is set to this value only for the 12-byte read at ReadAddr. It is
             // then reset to zero before any flash page work.
             if(MainForm.MainForm1.SetBaseAddr(toAddr) != 0) return;
-            byte[] CMD4Addr = { 0x40, 0x1B, 0x00, 0x00 };//0x401B...
-            if(MainForm.MainForm1.ReadData(CMD4Addr, 12) != 0) return;
+            byte[] ReadAddr = { 0x40, 0x1B, 0x00, 0x00 };//0x401B...
+            if(MainForm.MainForm1.ReadData(ReadAddr, 12) != 0) return;
 
 
             byte[] addr = new byte[4];
@@ -302,8 +302,8 @@ namespace GARLATIX {
             byte[] toAddr = { 0x00, 0x00, 0x10, 0x00 };
             if(MainForm.MainForm1.SetBaseAddr(toAddr) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
-            byte[] CMD4Addr = { 0x40, 0x1B, 0x00, 0x00 };//0x401B...
-            if(MainForm.MainForm1.ReadData(CMD4Addr, 12) != 0) return;
+            byte[] ReadAddr = { 0x40, 0x1B, 0x00, 0x00 };//0x401B...
+            if(MainForm.MainForm1.ReadData(ReadAddr, 12) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
 
 
@@ -329,8 +329,8 @@ namespace GARLATIX {
             byte[] toAddr = { 0x00, 0x00, 0x10, 0x00 };
             if(MainForm.MainForm1.SetBaseAddr(toAddr) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
-            byte[] CMD4Addr = { 0x40, 0x1B, 0x00, 0x00 };//0x401B...
-            if(MainForm.MainForm1.ReadData(CMD4Addr, 12) != 0) return;
+            byte[] ReadAddr = { 0x40, 0x1B, 0x00, 0x00 };//0x401B...
+            if(MainForm.MainForm1.ReadData(ReadAddr, 12) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
 
             // Read-out protection and PCROP state are read before erasing, while the base address
@@ -660,8 +660,8 @@ namespace GARLATIX {
             byte[] toAddr = { 0x00, 0x00, 0x00, 0x01 };
             if(MainForm.MainForm1.SetBaseAddr(toAddr) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
-            byte[] CMD4Addr = { 0x40, 0x11, 0x00, 0x00 };//0x4011...
-            if(MainForm.MainForm1.ReadData(CMD4Addr, 12)!=0) return;
+            byte[] ReadAddr = { 0x40, 0x11, 0x00, 0x00 };//0x4011...
+            if(MainForm.MainForm1.ReadData(ReadAddr, 12)!=0) return;
             MainForm.MainForm1.ProgressBarvalue++;
 
 
@@ -686,8 +686,8 @@ namespace GARLATIX {
             byte[] toAddr = { 0x00, 0x00, 0x00, 0x01 };
             if(MainForm.MainForm1.SetBaseAddr(toAddr) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
-            byte[] CMD4Addr = { 0x40, 0x11, 0x00, 0x00 };//0x4011...
-            if(MainForm.MainForm1.ReadData(CMD4Addr, 12) != 0)return;
+            byte[] ReadAddr = { 0x40, 0x11, 0x00, 0x00 };//0x4011...
+            if(MainForm.MainForm1.ReadData(ReadAddr, 12) != 0)return;
             MainForm.MainForm1.ProgressBarvalue++;
 
             byte[] addr = new byte[4];

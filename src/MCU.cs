@@ -381,8 +381,8 @@ namespace GARLATIX
                         return;
                     }
 
-                    byte[] data = new byte[] { 0x90, 0x0D };
-                    if (MainForm.MainForm1.ReadData(data, 12) != 0)
+                    byte[] ReadAddr = new byte[] { 0x90, 0x0D };
+                    if (MainForm.MainForm1.ReadData(ReadAddr, 12) != 0)
                     {
                         return;
                     }
@@ -405,8 +405,8 @@ namespace GARLATIX
                         return;
                     }
                     MainForm.MainForm1.ProgressBarvalue++;
-                    byte[] data = new byte[] { 0x40, 0x11 };
-                    if (MainForm.MainForm1.ReadData(data, 12) != 0)
+                    byte[] ReadAddr = new byte[] { 0x40, 0x11 };
+                    if (MainForm.MainForm1.ReadData(ReadAddr, 12) != 0)
                     {
                         return;
                     }
@@ -429,8 +429,8 @@ namespace GARLATIX
                         return;
                     }
                     MainForm.MainForm1.ProgressBarvalue++;
-                    byte[] data = new byte[] { 0x40, 0x1B };
-                    if (MainForm.MainForm1.ReadData(data, 12) != 0)
+                    byte[] ReadAddr = new byte[] { 0x40, 0x1B };
+                    if (MainForm.MainForm1.ReadData(ReadAddr, 12) != 0)
                     {
                         return;
                     }
