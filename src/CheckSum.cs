@@ -26,7 +26,7 @@ namespace GARLATIX
             char keyChar = char.ToUpper(e.KeyChar);
             if (((keyChar != '\b') && (keyChar != '-')) && (keyChar != ','))
             {
-                if ((keyChar > '/') && (keyChar < ':'))
+                if ((keyChar >= '0') && (keyChar <= '9'))
                 {
                     return;
                 }

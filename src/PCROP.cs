@@ -20,15 +20,15 @@ namespace GARLATIX
             // the maximum 14 gives "Sector 64-119".
             label_PCROPVal.Text = trackBar_PCROP.Value == 0 ? "0" : "Sector " + (120 - trackBar_PCROP.Value * 4) + "-119";
             // A nonzero value read from the chip counts as already programmed.
-            bool t = trackBar_OTP.Value == 0 ? false : true;
-            bool u = trackBar_PCROP.Value == 0 ? false : true;
+            bool otpSet = trackBar_OTP.Value != 0;
+            bool pcropSet = trackBar_PCROP.Value != 0;
             // Programmed options lock their slider so Set cannot send them again.
-            trackBar_OTP.Enabled = !t;
-            trackBar_PCROP.Enabled = !u;
+            trackBar_OTP.Enabled = !otpSet;
+            trackBar_PCROP.Enabled = !pcropSet;
             // Set stays available while either option is still zero; Reset only once at least one
             // is nonzero.
-            button_PCROPSet.Enabled = !t | !u;
-            button_PCROPReSet.Enabled = t | u;
+            button_PCROPSet.Enabled = !otpSet | !pcropSet;
+            button_PCROPReSet.Enabled = otpSet | pcropSet;
         }
 
         private void trackBar_OTP_Scroll(object sender, EventArgs e)
@@ -67,12 +67,12 @@ namespace GARLATIX
                 if (trackBar_OTP.Value != 0 && trackBar_OTP.Enabled) { if (MainForm.MainForm1.SetOTPL050((byte)trackBar_OTP.Value) != 0) return; }
                 // The mask widens with v and the UInt16 cast keeps the low 16 bits: v = 1 gives
                 // 0xE000 and v = 14 gives 0xFFFF.
-                if (trackBar_PCROP.Value != 0 && trackBar_PCROP.Enabled) { UInt16 pcrop = (UInt16)((UInt16)(262143 << (14 - trackBar_PCROP.Value)) & 262143); if (MainForm.MainForm1.SetPCROPL050(pcrop) != 0) return; }
+                if (trackBar_PCROP.Value != 0 && trackBar_PCROP.Enabled) { UInt16 pcrop = (UInt16)((0x3FFFF << (14 - trackBar_PCROP.Value)) & 0x3FFFF); if (MainForm.MainForm1.SetPCROPL050(pcrop) != 0) return; }
             }
             else
             {
                 if (trackBar_OTP.Value != 0 && trackBar_OTP.Enabled) { if (MainForm.MainForm1.SetOTPL050S((byte)trackBar_OTP.Value) != 0) return; }
-                if (trackBar_PCROP.Value != 0 && trackBar_PCROP.Enabled) { UInt16 pcrop = (UInt16)((UInt16)(262143 << (14 - trackBar_PCROP.Value)) & 262143); if (MainForm.MainForm1.SetPCROPL050S(pcrop) != 0) return; }
+                if (trackBar_PCROP.Value != 0 && trackBar_PCROP.Enabled) { UInt16 pcrop = (UInt16)((0x3FFFF << (14 - trackBar_PCROP.Value)) & 0x3FFFF); if (MainForm.MainForm1.SetPCROPL050S(pcrop) != 0) return; }
             }
             Close();
         }
