@@ -74,7 +74,7 @@ namespace GARLATIX
             // runs.
             if (MainForm.MainForm1.ConnectL032CMD() != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
-            if (MainForm.MainForm1.DowanloadRamCodeCMD((uint)0x20000000) != 0) return;
+            if (MainForm.MainForm1.DowanloadRamCodeCMD(0x20000000) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
             if (MainForm.MainForm1.DowanLoadRamCodeDate(MainForm.MainForm1.Crystal) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
@@ -100,7 +100,7 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 0;
             if (MainForm.MainForm1.ConnectL032CMD() != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
-            if (MainForm.MainForm1.DowanloadRamCodeCMD((uint)0x20000000) != 0) return;
+            if (MainForm.MainForm1.DowanloadRamCodeCMD(0x20000000) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
             if (MainForm.MainForm1.DowanLoadRamCodeDate(MainForm.MainForm1.Crystal) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;

@@ -66,7 +66,7 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 0;
             if (MainForm.MainForm1.ConnectL010CMD() != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
-            if (MainForm.MainForm1.DowanloadRamCodeCMD((uint)0x20008000) != 0) return;
+            if (MainForm.MainForm1.DowanloadRamCodeCMD(0x20008000) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
             if (MainForm.MainForm1.DowanLoadRamCodeDate(MainForm.MainForm1.Crystal) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
@@ -90,7 +90,7 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 0;
             if (MainForm.MainForm1.ConnectL010CMD() != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
-            if (MainForm.MainForm1.DowanloadRamCodeCMD((uint)0x20008000) != 0) return;
+            if (MainForm.MainForm1.DowanloadRamCodeCMD(0x20008000) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
             if (MainForm.MainForm1.DowanLoadRamCodeDate(MainForm.MainForm1.Crystal) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;

@@ -70,7 +70,7 @@ namespace GARLATIX
             // Any nonzero result stops the thread at once, with no later step attempted.
             if (MainForm.MainForm1.ConnectL020CMD() != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
-            if (MainForm.MainForm1.DowanloadRamCodeCMD((uint)0x20000000) != 0) return;
+            if (MainForm.MainForm1.DowanloadRamCodeCMD(0x20000000) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
             if (MainForm.MainForm1.DowanLoadRamCodeDate(MainForm.MainForm1.Crystal) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
@@ -94,7 +94,7 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue = 0;
             if (MainForm.MainForm1.ConnectL020CMD() != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
-            if (MainForm.MainForm1.DowanloadRamCodeCMD((uint)0x20000000) != 0) return;
+            if (MainForm.MainForm1.DowanloadRamCodeCMD(0x20000000) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
             if (MainForm.MainForm1.DowanLoadRamCodeDate(MainForm.MainForm1.Crystal) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;

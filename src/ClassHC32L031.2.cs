@@ -231,7 +231,7 @@ namespace GARLATIX
                 byte[] addr = new byte[4] { 0x40, 0x07, 0x10, 0x00 };
                 // This reads 0x10 bytes from the address built from these four bytes, before the
                 // flash read starts.
-                if (MainForm.MainForm1.ReadData(addr, UInt16.MinValue + 0x10) != MainForm.SUCCESS)
+                if (MainForm.MainForm1.ReadData(addr, 0x10) != MainForm.SUCCESS)
                     return;
                 MainForm.MainForm1.ProgressBarvalue = 10;
 
@@ -267,7 +267,7 @@ namespace GARLATIX
                 MainForm.MainForm1.SerialPort_Communiction.BaudRate = MainForm.MainForm1.BaudRate;
 
                 byte[] addr = new byte[4] { 0x40, 0x07, 0x10, 0x00 };
-                if (MainForm.MainForm1.ReadDataS(addr, UInt16.MinValue + 0x10) != MainForm.SUCCESS)
+                if (MainForm.MainForm1.ReadDataS(addr, 0x10) != MainForm.SUCCESS)
                     return;
                 MainForm.MainForm1.ProgressBarvalue = 10;
 
@@ -348,7 +348,7 @@ namespace GARLATIX
                 MainForm.MainForm1.SerialPort_Communiction.BaudRate = MainForm.MainForm1.BaudRate;
 
                 byte[] addr = new byte[4] { 0x40, 0x07, 0x10, 0x00 };
-                if (MainForm.MainForm1.ReadData(addr, UInt16.MinValue + 0x10) != MainForm.SUCCESS)
+                if (MainForm.MainForm1.ReadData(addr, 0x10) != MainForm.SUCCESS)
                     return;
                 MainForm.MainForm1.ProgressBarvalue = 10;
 
@@ -432,7 +432,7 @@ namespace GARLATIX
                 MainForm.MainForm1.SerialPort_Communiction.BaudRate = MainForm.MainForm1.BaudRate;
 
                 byte[] addr = new byte[4] { 0x40, 0x07, 0x10, 0x00 };
-                if (MainForm.MainForm1.ReadDataS(addr, UInt16.MinValue + 0x10) != MainForm.SUCCESS)
+                if (MainForm.MainForm1.ReadDataS(addr, 0x10) != MainForm.SUCCESS)
                     return;
                 MainForm.MainForm1.ProgressBarvalue = 10;
 

@@ -191,7 +191,7 @@ MCU.MODE          <--->    MCU.VCC
             MainForm.MainForm1.ProgressBarvalue = 90;
 
             //17 更新OP
-            if (MainForm.MainForm1.EncryptProcess() != 0) return; ;
+            if (MainForm.MainForm1.EncryptProcess() != 0) return;
             MainForm.MainForm1.ProgressBarvalue = 100;
 
             // Same elapsed-time format as HC32L12x: seconds cut to two decimal places.

@@ -165,7 +165,7 @@ MCU.MODE          <--->    MCU.VCC
             if (MainForm.MainForm1.VerifyProcess("Normal") != 0) return;
             MainForm.MainForm1.ProgressBarvalue = 90;
             //14 更新加密
-            if (MainForm.MainForm1.EncryptProcess() != 0) return; ;
+            if (MainForm.MainForm1.EncryptProcess() != 0) return;
             MainForm.MainForm1.ProgressBarvalue = 100;
 
             // Same elapsed-time format as the other families: seconds cut to two decimal places.

@@ -74,7 +74,7 @@ namespace GARLATIX
             if (MainForm.MainForm1.ReadOutProtectionL006() != 0) return;
             // A protected chip ends the upload with an error display, and ConnectFinish is not
             // called on that path.
-            if (MainForm.MainForm1.Encrypted == true)
+            if (MainForm.MainForm1.Encrypted)
             {
                 MainForm.MainForm1.LogInfo("MCU Flash被加密！");
                 MainForm.MainForm1.RunErrorDisplay();
@@ -146,7 +146,7 @@ namespace GARLATIX
             if (MainForm.MainForm1.EncryptProcess() != 0) return;
             MainForm.MainForm1.ProgressBarvalue = 100;
             // Elapsed time in seconds, cut to two decimals; 3.14159 becomes "3.14".
-            string costTime = ((System.DateTime.Now - ConnectTime).TotalMilliseconds / (double)1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
+            string costTime = ((System.DateTime.Now - ConnectTime).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int index = costTime.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + costTime.Substring(0, index + 3) + "秒。");
             MainForm.MainForm1.ConnectFinish();

@@ -220,7 +220,7 @@ namespace GARLATIX {
 
             // After the PPS exchange, the host port is switched to the user-selected rate. Every
             // later command depends on both ends agreeing on this speed.
-            MainForm.MainForm1.SerialPort_Communiction.BaudRate = (int)MainForm.MainForm1.BaudRate;
+            MainForm.MainForm1.SerialPort_Communiction.BaudRate = MainForm.MainForm1.BaudRate;
 
             byte[] toAddr = { 0x00, 0x00, 0x10, 0x00 };
             // The base address is set to this value only for the 12-byte read at ReadAddr. It is
@@ -297,7 +297,7 @@ namespace GARLATIX {
             if(MainForm.MainForm1.PPSM051() != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
 
-            MainForm.MainForm1.SerialPort_Communiction.BaudRate = (int)MainForm.MainForm1.BaudRate;
+            MainForm.MainForm1.SerialPort_Communiction.BaudRate = MainForm.MainForm1.BaudRate;
 
             byte[] toAddr = { 0x00, 0x00, 0x10, 0x00 };
             if(MainForm.MainForm1.SetBaseAddr(toAddr) != 0) return;
@@ -324,7 +324,7 @@ namespace GARLATIX {
             if(MainForm.MainForm1.PPSM051() != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
 
-            MainForm.MainForm1.SerialPort_Communiction.BaudRate = (int)MainForm.MainForm1.BaudRate;
+            MainForm.MainForm1.SerialPort_Communiction.BaudRate = MainForm.MainForm1.BaudRate;
 
             byte[] toAddr = { 0x00, 0x00, 0x10, 0x00 };
             if(MainForm.MainForm1.SetBaseAddr(toAddr) != 0) return;
@@ -433,7 +433,7 @@ namespace GARLATIX {
             MainForm.MainForm1.ProgressBarvalue++;
             if(MainForm.MainForm1.DowanloadRamCodeCMD(0x20000000) != 0)return;
             MainForm.MainForm1.ProgressBarvalue++;
-            if(MainForm.MainForm1.DowanLoadRamCodeDate((uint)MainForm.MainForm1.Crystal) != 0) return;
+            if(MainForm.MainForm1.DowanLoadRamCodeDate(MainForm.MainForm1.Crystal) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
             if(MainForm.MainForm1.ExecuteCMD() != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
@@ -454,7 +454,7 @@ namespace GARLATIX {
             MainForm.MainForm1.ProgressBarvalue++;
             if(MainForm.MainForm1.DowanloadRamCodeCMD(0x20000000) != 0)return;
             MainForm.MainForm1.ProgressBarvalue++;
-            if(MainForm.MainForm1.DowanLoadRamCodeDate((uint)MainForm.MainForm1.Crystal) != 0) return;
+            if(MainForm.MainForm1.DowanLoadRamCodeDate(MainForm.MainForm1.Crystal) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
             if(MainForm.MainForm1.ExecuteCMD() != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
@@ -540,7 +540,7 @@ namespace GARLATIX {
             MainForm.MainForm1.ProgressBarvalue++;
             if(MainForm.MainForm1.DowanloadRamCodeCMD(0x20000000) != 0)return;
             MainForm.MainForm1.ProgressBarvalue++;
-            if(MainForm.MainForm1.DowanLoadRamCodeDate((uint)MainForm.MainForm1.Crystal) != 0) return;
+            if(MainForm.MainForm1.DowanLoadRamCodeDate(MainForm.MainForm1.Crystal) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
             if(MainForm.MainForm1.ExecuteCMD() != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
@@ -561,7 +561,7 @@ namespace GARLATIX {
             MainForm.MainForm1.ProgressBarvalue++;
             if(MainForm.MainForm1.DowanloadRamCodeCMD(0x20000000) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
-            if(MainForm.MainForm1.DowanLoadRamCodeDate((uint)MainForm.MainForm1.Crystal) != 0)return;
+            if(MainForm.MainForm1.DowanLoadRamCodeDate(MainForm.MainForm1.Crystal) != 0)return;
             MainForm.MainForm1.ProgressBarvalue++;
             if(MainForm.MainForm1.ExecuteCMD() != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
@@ -653,7 +653,7 @@ namespace GARLATIX {
             if(MainForm.MainForm1.PPSL018(3000000) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
 
-            MainForm.MainForm1.SerialPort_Communiction.BaudRate = (int)MainForm.MainForm1.BaudRate;
+            MainForm.MainForm1.SerialPort_Communiction.BaudRate = MainForm.MainForm1.BaudRate;
 
             // The byte order differs from HC32F175's { 00, 00, 10, 00 }. Each array is passed to
             // SetBaseAddr exactly as written.
@@ -681,7 +681,7 @@ namespace GARLATIX {
             if(MainForm.MainForm1.PPSL018(3000000) != 0) return;
             MainForm.MainForm1.ProgressBarvalue++;
 
-            MainForm.MainForm1.SerialPort_Communiction.BaudRate = (int)MainForm.MainForm1.BaudRate;
+            MainForm.MainForm1.SerialPort_Communiction.BaudRate = MainForm.MainForm1.BaudRate;
 
             byte[] toAddr = { 0x00, 0x00, 0x00, 0x01 };
             if(MainForm.MainForm1.SetBaseAddr(toAddr) != 0) return;

@@ -73,7 +73,7 @@ namespace GARLATIX
             if (MainForm.MainForm1.ExecuteCMD() != 0) { return; }
             MainForm.MainForm1.ProgressBarvalue = MainForm.MainForm1.ProgressBarvalue + 1;
             //设置目标波特率
-            if (MainForm.MainForm1.SetBaudRate((int)MainForm.MainForm1.BaudRate) != 0) { return; }
+            if (MainForm.MainForm1.SetBaudRate(MainForm.MainForm1.BaudRate) != 0) { return; }
 
             // The bar reaches 10 only after the link has moved to MainForm.BaudRate.
             MainForm.MainForm1.ProgressBarvalue = 10;
@@ -103,7 +103,7 @@ namespace GARLATIX
             if (MainForm.MainForm1.ExecuteCMD() != 0) { return; }
             MainForm.MainForm1.ProgressBarvalue = MainForm.MainForm1.ProgressBarvalue + 1;
             //设置目标波特率
-            if (MainForm.MainForm1.SetBaudRate((int)MainForm.MainForm1.BaudRate) != 0) { return; }
+            if (MainForm.MainForm1.SetBaudRate(MainForm.MainForm1.BaudRate) != 0) { return; }
 
             MainForm.MainForm1.ProgressBarvalue = 10;
             //擦除命令+擦除命令数据

@@ -208,7 +208,7 @@ namespace GARLATIX
             MainForm.MainForm1.ProgressBarvalue++;
             MainForm.MainForm1.ProgressBarvalue = 100;
             // Elapsed time in seconds, cut to two decimals; 3.14159 becomes "3.14".
-            string costTime = ((System.DateTime.Now - ConnectTime).TotalMilliseconds / (double)1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
+            string costTime = ((System.DateTime.Now - ConnectTime).TotalMilliseconds / 1000).ToString("F6", System.Globalization.CultureInfo.InvariantCulture);
             int index = costTime.IndexOf(".");
             MainForm.MainForm1.LogInfo("连接时间" + costTime.Substring(0, index + 3) + "秒。");
             MainForm.MainForm1.ConnectFinish();

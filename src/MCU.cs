@@ -312,7 +312,7 @@ namespace GARLATIX
 
         private void LoadThread()
         {
-            byte[] otpData; ;
+            byte[] otpData;
             
 
             if (MainForm.MainForm1.SelectedMCU.MCUName == "HC32L021x8xx")
@@ -334,7 +334,7 @@ namespace GARLATIX
                     return;
                 }
                 // The port is moved to the chosen baud rate only after the rate command succeeds.
-                MainForm.MainForm1.SerialPort_Communiction.BaudRate = (int)MainForm.MainForm1.BaudRate;
+                MainForm.MainForm1.SerialPort_Communiction.BaudRate = MainForm.MainForm1.BaudRate;
                 byte[] addr=BitConverter.GetBytes(otpStartAddr);
                 if (MainForm.MainForm1.SYSetBaseAddr(addr)!=0)
                 {
@@ -374,7 +374,7 @@ namespace GARLATIX
                     {
                         return;
                     }
-                    MainForm.MainForm1.SerialPort_Communiction.BaudRate = (int)MainForm.MainForm1.BaudRate;
+                    MainForm.MainForm1.SerialPort_Communiction.BaudRate = MainForm.MainForm1.BaudRate;
                     byte[] IspMemAddr = new byte[] { 0x00, 0x00, 0x10, 0x00 };
                     if (MainForm.MainForm1.SetBaseAddr(IspMemAddr) != 0)
                     {
@@ -398,7 +398,7 @@ namespace GARLATIX
                         return;
                     }
                     MainForm.MainForm1.ProgressBarvalue++;
-                    MainForm.MainForm1.SerialPort_Communiction.BaudRate = (int)MainForm.MainForm1.BaudRate;
+                    MainForm.MainForm1.SerialPort_Communiction.BaudRate = MainForm.MainForm1.BaudRate;
                     byte[] IspMemAddr = new byte[] { 0x00, 0x00, 0x00, 0x01 };
                     if (MainForm.MainForm1.SetBaseAddr(IspMemAddr) != 0)
                     {
@@ -422,7 +422,7 @@ namespace GARLATIX
                         return;
                     }
                     MainForm.MainForm1.ProgressBarvalue++;
-                    MainForm.MainForm1.SerialPort_Communiction.BaudRate = (int)MainForm.MainForm1.BaudRate;
+                    MainForm.MainForm1.SerialPort_Communiction.BaudRate = MainForm.MainForm1.BaudRate;
                     byte[] IspMemAddr = new byte[] { 0x00, 0x00, 0x10, 0x00 };
                     if (MainForm.MainForm1.SetBaseAddr(IspMemAddr) != 0)
                     {
@@ -446,7 +446,7 @@ namespace GARLATIX
                     return;
                 }
                 otpData = new byte[otpLength];
-                if (MainForm.MainForm1.UploadL021((ushort)0, (int)otpLength, ref otpData) != 0)
+                if (MainForm.MainForm1.UploadL021(0, (int)otpLength, ref otpData) != 0)
                 {
                     return;
                 }
