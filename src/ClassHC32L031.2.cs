@@ -92,7 +92,7 @@ namespace GARLATIX
                     foreach (string tmp in MainForm.MainForm1.checkSumPages)
                     {
 
-                        uint u32_1 = 0, u32_2 = 0;
+                        uint startPage = 0, endPage = 0;
                         // Blank entries, e.g. from a trailing separator, are skipped.
                         if (tmp == "")
                         { continue; }
@@ -102,17 +102,17 @@ namespace GARLATIX
                         {
                             try
                             {
-                                uint _u32_1 = Convert.ToUInt32(tmp.Split('-')[0]);
-                                uint _u32_2 = Convert.ToUInt32(tmp.Split('-')[1]);
-                                u32_1 = (_u32_1 < _u32_2) ? _u32_1 : _u32_2;
-                                u32_2 = (_u32_1 < _u32_2) ? _u32_2 : _u32_1;
+                                uint _start = Convert.ToUInt32(tmp.Split('-')[0]);
+                                uint _end = Convert.ToUInt32(tmp.Split('-')[1]);
+                                startPage = (_start < _end) ? _start : _end;
+                                endPage = (_start < _end) ? _end : _start;
                                 // The range is skipped when its last page is past the end of
                                 // flash. With PageCount 128 the last valid page is 127.
-                                if (u32_2 + 1 > Convert.ToUInt32(MainForm.MainForm1.SelectedMCU.PageCount))
+                                if (endPage + 1 > Convert.ToUInt32(MainForm.MainForm1.SelectedMCU.PageCount))
                                 {
                                     continue;
                                 }
-                                MainForm.MainForm1.CheckSumL048(u32_1, u32_2);
+                                MainForm.MainForm1.CheckSumL048(startPage, endPage);
                             }
                             catch
                             {
@@ -121,17 +121,17 @@ namespace GARLATIX
                         else
                         {
                             // A single page number that does not parse is skipped.
-                            if (!UInt32.TryParse(tmp, out u32_1))
+                            if (!UInt32.TryParse(tmp, out startPage))
                             {
                                 continue;
                             }
                             // The same bound applies to a single page, so page 128 is skipped when
                             // PageCount is 128.
-                            if (u32_1 + 1 > Convert.ToUInt32(MainForm.MainForm1.SelectedMCU.PageCount))
+                            if (startPage + 1 > Convert.ToUInt32(MainForm.MainForm1.SelectedMCU.PageCount))
                             {
                                 continue;
                             }
-                            MainForm.MainForm1.CheckSumL048(u32_1);
+                            MainForm.MainForm1.CheckSumL048(startPage);
                         }
                     }
                 }
@@ -152,22 +152,22 @@ namespace GARLATIX
                     foreach (string tmp in MainForm.MainForm1.checkSumPages)
                     {
 
-                        uint u32_1 = 0, u32_2 = 0;
+                        uint startPage = 0, endPage = 0;
                         if (tmp == "")
                         { continue; }
                         if (tmp.Contains("-"))
                         {
                             try
                             {
-                                uint _u32_1 = Convert.ToUInt32(tmp.Split('-')[0]);
-                                uint _u32_2 = Convert.ToUInt32(tmp.Split('-')[1]);
-                                u32_1 = (_u32_1 < _u32_2) ? _u32_1 : _u32_2;
-                                u32_2 = (_u32_1 < _u32_2) ? _u32_2 : _u32_1;
-                                if (u32_2 + 1 > Convert.ToUInt32(MainForm.MainForm1.SelectedMCU.PageCount))
+                                uint _start = Convert.ToUInt32(tmp.Split('-')[0]);
+                                uint _end = Convert.ToUInt32(tmp.Split('-')[1]);
+                                startPage = (_start < _end) ? _start : _end;
+                                endPage = (_start < _end) ? _end : _start;
+                                if (endPage + 1 > Convert.ToUInt32(MainForm.MainForm1.SelectedMCU.PageCount))
                                 {
                                     continue;
                                 }
-                                MainForm.MainForm1.CheckSumL048S(u32_1, u32_2);
+                                MainForm.MainForm1.CheckSumL048S(startPage, endPage);
                             }
                             catch
                             {
@@ -175,15 +175,15 @@ namespace GARLATIX
                         }
                         else
                         {
-                            if (!UInt32.TryParse(tmp, out u32_1))
+                            if (!UInt32.TryParse(tmp, out startPage))
                             {
                                 continue;
                             }
-                            if (u32_1 + 1 > Convert.ToUInt32(MainForm.MainForm1.SelectedMCU.PageCount))
+                            if (startPage + 1 > Convert.ToUInt32(MainForm.MainForm1.SelectedMCU.PageCount))
                             {
                                 continue;
                             }
-                            MainForm.MainForm1.CheckSumL048S(u32_1);
+                            MainForm.MainForm1.CheckSumL048S(startPage);
                         }
                     }
                 }

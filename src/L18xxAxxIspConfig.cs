@@ -70,8 +70,8 @@ namespace GARLATIX
         {
             if (MCUArgs.TargetMCU.MCUName == MCUName)
             {
-                System.Threading.Thread thdConnect = new System.Threading.Thread(CheckSumThread);
-                thdConnect.Start();
+                System.Threading.Thread thdCheckSum = new System.Threading.Thread(CheckSumThread);
+                thdCheckSum.Start();
             }
         }
 
