@@ -36,7 +36,7 @@ namespace GARLATIX
         public event EventHandler<MCUEventArgs> OnCheckSum;
 
         /// <summary>
-        /// 每个MCUName只构造一个芯片类（chip-classes的选择），顺序即芯片列表的顺序
+        /// 每个MCUName只构造一个芯片类，顺序即芯片列表的顺序
         /// </summary>
         static readonly Type[] ChipClasses = {
             typeof(ClassHC32A136), typeof(ClassHC32A448), typeof(ClassHC32A460), typeof(Hc32A472xExxTarget),
@@ -670,13 +670,13 @@ namespace GARLATIX
         public int SYQueue() { return Queue(); }
 
         // 速率命令在旧速率下应答，主机串口之后才切换（SetBaudRate除外）
-        public int PPS(double rate) { return Rate("PPS", BaudRate, rate); }
-        public int PPSL018(double rate) { return Rate("PPSL018", BaudRate, rate); }
-        public int PPSL021(int rate) { return Rate("PPSL021", BaudRate, rate); }
-        public int PPSL045(bool s) { return s ? LS(() => Rate("PPSL045", BaudRate, 0)) : Rate("PPSL045", BaudRate, 0); }
+        public int PPS(double clock) { return Rate("PPS", BaudRate, clock); }
+        public int PPSL018(double clock) { return Rate("PPSL018", BaudRate, clock); }
+        public int PPSL021(int clock) { return Rate("PPSL021", BaudRate, clock); }
+        public int PPSL045(bool ls) { return ls ? LS(() => Rate("PPSL045", BaudRate, 0)) : Rate("PPSL045", BaudRate, 0); }
         public int PPSL050() { return Rate("PPSL050", BaudRate, 0); }
         public int PPSM051() { return Rate("PPSM051", BaudRate, 0); }
-        public int SYPPS(double rate) { return Rate("SYPPS", BaudRate, rate); }
+        public int SYPPS(double clock) { return Rate("SYPPS", BaudRate, clock); }
 
         public int SetBaudRate(int baud)
         {

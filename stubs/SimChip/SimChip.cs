@@ -32,11 +32,11 @@ namespace SimChip
         public readonly Dictionary<string, uint> Options = new Dictionary<string, uint>();
         public uint Base;
         public uint Rate;
-        public uint Running;
+        public uint RunAddress;
         public readonly List<string> Log = new List<string>();
         public bool Echo;
 
-        Stream port;
+        Stream input;
         Stream output;
         Thread thread;
 
@@ -64,9 +64,9 @@ namespace SimChip
 
         public void Stop()
         {
-            if (port != null)
+            if (input != null)
             {
-                port.Close();
+                input.Close();
             }
         }
 
@@ -85,7 +85,7 @@ namespace SimChip
         void Serve(string device)
         {
             // one stream for each direction, so that nothing read is ever written back
-            port = new FileStream(device, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+            input = new FileStream(device, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
             output = new FileStream(device, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
             try
             {
@@ -135,7 +135,7 @@ namespace SimChip
             int got = 0;
             while (got < count)
             {
-                int n = port.Read(buf, got, count - got);
+                int n = input.Read(buf, got, count - got);
                 if (n <= 0)
                 {
                     throw new EndOfStreamException();
@@ -173,7 +173,7 @@ namespace SimChip
                 {
                     case CONNECT:
                         Base = 0;
-                        Running = 0;
+                        RunAddress = 0;
                         Note("connect " + Encoding.ASCII.GetString(p));
                         data = Encoding.ASCII.GetBytes("SIM");
                         return ACK;
@@ -240,13 +240,13 @@ namespace SimChip
                         {
                             return NOCODE;
                         }
-                        Running = BitConverter.ToUInt32(p, 0);
+                        RunAddress = BitConverter.ToUInt32(p, 0);
                         Base = 0;
-                        Note("run " + Running.ToString("X8"));
+                        Note("run " + RunAddress.ToString("X8"));
                         return ACK;
                     case RESET:
                         Base = 0;
-                        Running = 0;
+                        RunAddress = 0;
                         Note("reset " + Encoding.ASCII.GetString(p));
                         return ACK;
                     case LOCK:
