@@ -189,10 +189,10 @@ namespace GARLATIX
                 // This counts the bytes left after this row. A negative value means this is the
                 // last, partial row and only length - 16*i boxes are made. For example, length 40
                 // and i = 2 gives -8, so 8 boxes.
-                int isLastLine = (int)length - 16 * i - 16;
-                if (isLastLine < 0)
+                int bytesLeft = (int)length - 16 * i - 16;
+                if (bytesLeft < 0)
                 {
-                    for (int j = 0; j < isLastLine + 16; j++)
+                    for (int j = 0; j < bytesLeft + 16; j++)
                     {
                         TextBox textBox = new TextBox();
                         // The two-hex-digit name holds offsets up to 0xFF. Past 255 the name gets
